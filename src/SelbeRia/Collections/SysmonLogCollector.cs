@@ -1,0 +1,1051 @@
+using AppPaths;
+using Json;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using ProcessHelpers;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Diagnostics.Eventing.Reader;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.ServiceProcess;
+using System.Threading;
+using TextUtils;
+
+namespace SelbeRia.Collections
+{
+    /// <summary>
+    /// Runs one pass of fetching log-source settings from the server and installing, reconfiguring
+    /// or removing the monitor service to match them, then exports the monitor's event logs for
+    /// each source. Nothing synchronises the per-instance state fields, so one instance must not
+    /// run two passes at once.
+    /// </summary>
+    public class SysmonLogCollector
+    {
+        private Thread _thread;
+
+        private string _executableName;
+        private string _installDirectory;
+        private string _serviceName;
+        private string _serviceOption;
+
+        private string _installedExecutableName;
+        private string _installedDirectory;
+        private string _installedServiceName;
+        private string _installedServiceOption;
+
+        private string _sysmonDataDir;
+        private string _pathToUpcomingConfigurationFile;
+        private string _sysmonBinaryPath;
+        private string _pathToSysmonSettingsFile;
+        private bool _settingsChanged;
+        private string _serviceExecutablePath;
+
+        private bool _shouldInstall;
+        private bool _shouldReinstall;
+        private bool _sysmonNotRunning;
+        private bool _isLogEnabled;
+       
+        /// <summary>
+        /// The flag that turns on copying the export helper's error log into the agent log is read
+        /// once here. Editing the enable file later has no effect until a new instance is made.
+        /// </summary>
+        public SysmonLogCollector()
+        {
+            _sysmonDataDir = Path.Combine(AppPaths2.GetSysmonRootDir(), Constants.HashDataDirectory);
+            var enablePath = Path.Combine(AppPaths2.GetConfigDir(), Constants.EnableSysmonLogFileName);
+            // The file text is trimmed and lowercased before the comparison, so surrounding
+            // whitespace and letter case in the enable file do not matter. A missing file leaves
+            // the flag false.
+            _isLogEnabled = File.Exists(enablePath) && File.ReadAllText(enablePath).Trim().ToLower() == Constants.EnableSysmonLog;
+
+            Console.WriteLine(Constants.SysmonLogCollectorAlive);
+        }
+
+        /// <summary>
+        /// Each call starts a new thread and overwrites the stored reference to any earlier one.
+        /// </summary>
+        public void Collect()
+        {
+            _thread = new Thread(new ThreadStart(ThreadCollection));
+            _thread.Name = Constants.SysmonLogCollectorThreadName;
+            // As a background thread it does not keep the process alive, so the agent can exit
+            // while a pass, or a child process it waits on, is still running.
+            _thread.IsBackground = true;
+            _thread.Start();
+        }
+
+        /// <summary>
+        /// This is the whole pass. Any exception not caught inside is logged at the bottom, so the
+        /// thread always ends with the exit log line rather than an unhandled exception.
+        /// </summary>
+        public void ThreadCollection()
+        {
+            AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonLogCollectorThreadStarted, false);
+            try
+            {
+                // Settings must be loaded before the enabled check, because the disabled path
+                // needs the installed executable name read from the settings file.
+                InitializeCollectorSettings();
+
+                // A missing or unparsable value counts as disabled, the same as "false".
+                if (!bool.TryParse(SettingsProvider.GetInstance().GetSetting(Constants.SysmonLogSettingEnabledKey), out bool isLogEnabled) || !isLogEnabled)
+                {
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonLogCollectionNotEnabled, false);
+                    // Removal is attempted only when a previous install was recorded. A machine
+                    // that never ran the monitor under this agent is left alone.
+                    if (!string.IsNullOrEmpty(_installedExecutableName) && !string.IsNullOrEmpty(_sysmonDataDir))
+                    {
+                        PurgeSysmon(_installedExecutableName, _sysmonDataDir);
+                    }
+                    return;
+                }
+
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonLogCollectionEnabled, true);
+                string deviceGuid = SettingsProvider.GetInstance().GetDeviceGuid();
+
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.DeviceGuidSupplied + deviceGuid + Constants.DeviceGuidSuppliedSuffix, false);
+
+                if (string.IsNullOrEmpty(deviceGuid))
+                {
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.DeviceGuidNotSupplied, false);
+                    return;
+                }
+
+                JArray jsonData = RetrieveLogFiltersForDevince(deviceGuid);
+
+                if (jsonData == null || jsonData.Count == 0)
+                {
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.JsonResponseNull, false);
+                    return;
+                }
+
+                AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.JsonResponseTotalNoOfRecords, jsonData.Count), false);
+
+                // The archive folder is wiped on every enabled pass, before any source is handled,
+                // so it never carries content from a previous pass.
+                string pathToArchivedConfigFiles = Path.Combine(AppPaths2.GetSysmonRootDir(), Constants.ArchievedConfigFilesDirectory);
+
+                if (Directory.Exists(pathToArchivedConfigFiles))
+                {
+                    Directory.Delete(pathToArchivedConfigFiles, true);
+                }
+
+                // Only EventLogNotFoundException is caught per item. Any other exception,
+                // including the one thrown for a source without a tag, leaves the loop and skips
+                // all remaining sources.
+                foreach (var sysmonLogFilterConfig in jsonData)
+                {
+                    try
+                    {
+                        var jObject = sysmonLogFilterConfig as JObject;
+                        if (jObject != null)
+                        {
+                            if (jObject != null)
+                            {
+                                var logSourceName = JsonExtensions.GetPropertyString(jObject, Constants.LogSourceName);
+                                var logSourceTag = JsonExtensions.GetNestedObject(jObject, Constants.LogSourceTag);
+
+                                if (logSourceTag != null)
+                                {
+                                    // The stored value is null on the first run for a source, or
+                                    // when the name resolves outside the hash folder. Main treats
+                                    // null as differing from any hash in the filter config.
+                                    var hash = FetchSysmonHash(logSourceName);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.CollectSysmonLog + logSourceName + Constants.ThisSysmonHashMold + (hash ?? Constants.NotInitialized) + Constants.HasDatanAgentV1UsesExecutablePulledPath, true);
+
+                                    // A monitor service already present on the machine takes
+                                    // priority. When one is found, its registered image path
+                                    // replaces the binary path built from settings, and the
+                                    // install branch in Main is skipped.
+                                    _serviceExecutablePath = FindServiceExecutablePath((logSourceTag[Constants.AgentSettingsKeyV1ExecutablePath])?.ToString());
+
+                                    if (!TextHelper.IsNullOrBlank(_serviceExecutablePath))
+                                    {
+                                        _sysmonBinaryPath = _serviceExecutablePath;
+                                    }
+
+                                    // This must run after the executable path is set, because it
+                                    // picks which flags to compute by whether a service was found.
+                                    CollectFilterConfigAndHashesV1();
+
+                                    Main(logSourceTag, logSourceName, hash);
+                                   
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.CollectingSysmonLogsFromServices, true);
+
+                                    string sourceConfigFile = Path.Combine(AppPaths2.GetConfigDir(), "sysmonconfig-export.xml");
+                                    string destinationConfigFile = Path.Combine(AppPaths2.GetConfigDir(), "sysmonconfig-export-out.xml");
+                                    string outputFile = Path.Combine(AppPaths2.GetConfigDir(), Constants.ExportOutputFileName);
+                                    string destinationConfigFileErrorLog = Path.Combine(AppPaths2.GetConfigDir(), "ErrorLogWhenRunningSysmon.txt");
+
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.AttemptingToStart + sourceConfigFile, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportingConfigTo + destinationConfigFile, true);
+
+                                    ProcessStartInfo startInfo = new ProcessStartInfo(sourceConfigFile);
+
+                                    // Earlier outputs are deleted first, so every file present
+                                    // after the helper exits was written by this run and not left
+                                    // over from a previous one.
+                                    if (File.Exists(destinationConfigFile))
+                                        File.Delete(destinationConfigFile);
+                                    if (File.Exists(outputFile))
+                                        File.Delete(outputFile);
+                                    if (File.Exists(destinationConfigFileErrorLog))
+                                        File.Delete(destinationConfigFileErrorLog);
+
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.GeneratingSourceSysmonLogFileFormattedName + outputFile, true);
+
+                                    JObject configObj = new JObject();
+                                    configObj.Add(Constants.Output, Constants.OutputFormatValue);
+                                    configObj.Add(Constants.Format, outputFile);
+                                    configObj.Add(Constants.StEnvatus, SettingsProvider.GetInstance().GetSetting(Constants.Main));
+                                    configObj.Add(Constants.ServiceName, logSourceTag[Constants.ServiceName]);
+                                    configObj.Add(Constants.FilePathAgentSettings, destinationConfigFileErrorLog);
+                                    configObj.Add(Constants.Var_IsCreateAgentSetting, true);
+
+                                    // The helper reads its options from this JSON file. It has to
+                                    // be written before access is granted and the process started.
+                                    File.WriteAllText(destinationConfigFile, configObj.ToString(Newtonsoft.Json.Formatting.None));
+
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.GeneratingSourceSysmonConfigFileTo, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ConfigurationFile, true);
+                                   
+                                    startInfo.Arguments = Constants.Pattern + destinationConfigFile + Constants.Otcihs;
+                                    startInfo.UseShellExecute = false;
+                                    startInfo.CreateNoWindow = true;
+                                   
+                                    // The helper and its option file are given the access the
+                                    // helper needs before it is launched.
+                                    FileAccessHelper.GrantAccess(sourceConfigFile, destinationConfigFile);
+
+                                    var process = Process.Start(startInfo);
+                                    // The pass blocks until the export helper exits, with no
+                                    // timeout.
+                                    process.WaitForExit();
+                                    process.Dispose();
+
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportedSysmonLogFilePath, false);
+
+                                    // The helper's error log is copied into the agent log only
+                                    // when the enable file turned logging on.
+                                    if (_isLogEnabled && File.Exists(destinationConfigFileErrorLog))
+                                    {
+                                        string contents = File.ReadAllText(destinationConfigFileErrorLog);
+
+                                        AVLog.Log(LogSource.SysmonLogCollector, Constants.LogContents, true);
+                                        AVLog.Log(LogSource.SysmonLogCollector, Constants.Contents + contents, true);
+                                    }
+                                }
+                                else
+                                {
+                                    // A source without a tag object is an error. It escapes the
+                                    // per-item catch and ends the whole loop.
+                                    throw new Exception(Constants.SysmonHashNotFound + logSourceName + Constants.Dot);
+                                }
+
+                                logSourceTag = null;
+                            }
+
+                            jObject = null;
+                        }
+                    }
+                    catch (EventLogNotFoundException e)
+                    {
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.EventLogNotfoundException, false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+                    }
+                }
+
+                if (jsonData != null)
+                {
+                    jsonData.Clear();
+                    jsonData = null;
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ANExceptionOccurredSysmonConfUpd, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+
+            AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonLogCollectorExitingSleep, false);
+        }
+
+        /// <summary>
+        /// Returns null when the request fails, the call reports failure, the result is blank, or
+        /// the result is not a JSON array. The caller treats null and an empty array the same way.
+        /// </summary>
+        private JArray RetrieveLogFiltersForDevince(string deviceGuid)
+        {
+            JArray jsonData = null;
+            try
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.SendingRequestToPolcirReceiveApi, true);
+                APIClient client = new APIClient(SettingsProvider.GetInstance().GetSetting(Constants.HostKey));
+                JObject payload = new JObject{
+                 { Constants.MethodKey, Constants.ProcessingServiceConfigMethodName},
+                 { Constants.DeviceGuidKey, deviceGuid},
+                 { Constants.ComputerNameKey, System.Environment.MachineName},
+                 { Constants.OperatingSystemKey, Constants.OperatingSystemVersion },
+                 { Constants.ProductVersionKey, Constants.ProductVersion } };
+
+                var response = client.Call(payload);
+
+                if (response.Success && !string.IsNullOrWhiteSpace(response.Result))
+                {
+                    try
+                    {
+                        // A response that is valid JSON but not an array also ends up here and
+                        // yields null.
+                        jsonData = JArray.Parse(response.Result);
+                    }
+                    catch { }
+                }
+                payload = null;
+
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ResponseReceivedFromPolicyReceiveApi, false);
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurreedWhilePolicyReceiveApiRequest, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+
+            return jsonData;
+        }
+        /// <summary>
+        /// Returns the file's raw text without trimming, so a trailing newline written by another
+        /// tool would make it differ from the filter-config hash.
+        /// </summary>
+        private string FetchSysmonHash(string logSource)
+        {
+            string hash = null;
+            // Construct the path to the hash file inside HashData folder
+            string path = GetHashFilePath(logSource);
+
+            // Check if the file exists
+            if (path != null && File.Exists(path))
+            {
+                hash = File.ReadAllText(path);
+            }
+            return hash;
+        }
+        /// <summary>
+        /// Throws when the source name escapes the hash folder. That exception reaches Main's catch
+        /// after the service has already been started.
+        /// </summary>
+        private void PersistSysmonHash(string logSource, string hash)
+        {
+            if (!Directory.Exists(Path.Combine(AppPaths2.GetSysmonRootDir(), Constants.HashDataDirectory)))
+            {
+                Directory.CreateDirectory(Path.Combine(AppPaths2.GetSysmonRootDir(), Constants.HashDataDirectory));
+            }
+            var filename = GetHashFilePath(logSource);
+            if (filename == null)
+            {
+                throw new UnauthorizedAccessException("Log source name does not resolve to a file inside the hash data folder.");
+            }
+            // A null hash is written as an empty file. The next read then returns an empty string
+            // rather than null.
+            File.WriteAllText(filename, hash);
+        }
+        /// <summary>
+        /// Returns null unless the resolved file lies inside the hash folder, which blocks names
+        /// containing ".." or rooted paths. The prefix ends with a separator, so a sibling folder
+        /// such as "HashData2" does not pass a check for "HashData". For example, the source "..\x"
+        /// resolves beside the folder and yields null.
+        /// </summary>
+        private static string GetHashFilePath(string logSource)
+        {
+            string baseDir = Path.GetFullPath(Path.Combine(AppPaths2.GetSysmonRootDir(), Constants.HashDataDirectory));
+            string path = Path.GetFullPath(Path.Combine(baseDir, logSource + Constants.TextFileExtension));
+            string prefix = baseDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? path : null;
+        }
+        /// <summary>
+        /// Returns null both for a missing file and for unreadable or non-JSON content. The caller
+        /// cannot tell these apart and treats both as "nothing installed".
+        /// </summary>
+        private JObject ReadSysmonSettingFile(string fileName)
+        {
+            JObject data = null;
+            try
+            {
+                if (File.Exists(fileName))
+                {
+                    data = JObject.Parse(File.ReadAllText(fileName));
+                }
+            }
+            catch (System.Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.CouldNotReadSysmonSettingsFile, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+            return data;
+        }
+        /// <summary>
+        /// Records the settings this pass applied, so the next pass can compare them with the
+        /// settings provider and decide whether to reinstall. Failures are only logged, which
+        /// leaves the old record in place.
+        /// </summary>
+        private void UpdateSysmonSettingsFile(string fileName)
+        {
+            try
+            {
+                JObject obj = new JObject();
+                obj[Constants.AgentSettingsKeyV1Md5Key] = _executableName;
+                obj[Constants.Sha1Key] = _installDirectory;
+                obj[Constants.AgentSettingsKeyV1Sha256Key] = _serviceName;
+                obj[Constants.ExecutablePathKeyV1] = _serviceOption;
+
+                // Creates the data folder if it is missing. PurgeSysmon deletes that folder.
+                new FileInfo(fileName).Directory.Create();
+
+                File.WriteAllText(fileName, obj.ToString(Newtonsoft.Json.Formatting.Indented));
+                obj = null;
+            }
+            catch (System.Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.CouldNotUpdateSysmonSettingsFile, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+        /// <summary>
+        /// Loads the wanted settings from the provider, loads the last applied ones from the
+        /// settings file, and sets _settingsChanged when they differ. Failures are logged and leave
+        /// the fields as they were.
+        /// </summary>
+        private void InitializeCollectorSettings()
+        {
+            try
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.InitializingCollectorSettings, true);
+
+                _pathToSysmonSettingsFile = Path.Combine(_sysmonDataDir, Constants.SysmonConfigurationXmlFileName);
+
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.PathToUpcoming + _pathToSysmonSettingsFile + Constants.UpComingConfigactualName, true);
+
+                // Read and initialize configuration parameters from Settings Provider
+                _executableName = SettingsProvider.GetInstance().GetSetting(Constants.AgentSettingsKeyV1FilterQuery) ?? Constants.DefaultQuery;
+                // Environment variables are expanded only in the install directory, both in the
+                // provider value and in the default.
+                _installDirectory = SettingsProvider.GetInstance().GetSetting(Constants.AgentSettingsKeyV1ServiceName) != null ? System.Environment.ExpandEnvironmentVariables(SettingsProvider.GetInstance().GetSetting(Constants.AgentSettingsKeyV1ServiceName)) : System.Environment.ExpandEnvironmentVariables(Constants.Environment_Var);
+                _serviceName = (SettingsProvider.GetInstance().GetSetting(Constants.AgentSettingsKeyV1ConfigFileName)) ?? Constants.DefaultConfigFileName;
+                _serviceOption = (SettingsProvider.GetInstance().GetSetting(Constants.SysmonUploadSettingsKey)) ?? Constants.DefaultSysmonPath;
+
+                //Gather the hash of the values of the configuration parameters.
+                int hashOfServiceConfigArgs = _executableName.GetHashCode() ^ _installDirectory.GetHashCode() ^ _serviceName.GetHashCode() ^ _serviceOption.GetHashCode();
+
+                //Initialize
+                int settingsFileContentsHashValue = -1;
+                JObject currentStatus = ReadSysmonSettingFile(_pathToSysmonSettingsFile);
+
+                if (currentStatus != null)
+                {
+                    // Null-conditional reads leave a field null when its key is missing. The hash
+                    // line below then throws, and the outer catch skips computing the paths.
+                    _installedExecutableName = currentStatus?["MD5"]?.ToString().Trim();
+                    _installedDirectory = currentStatus?["SHA1"]?.ToString().Trim();
+                    _installedServiceName = currentStatus?["SHA256"]?.ToString().Trim();
+                    _installedServiceOption = currentStatus?["ExecutablePath"]?.ToString().Trim();
+
+                    // This key set has to match the keys written by UpdateSysmonSettingsFile, or
+                    // every pass sees changed settings.
+                    settingsFileContentsHashValue = _installedExecutableName.GetHashCode() ^ _installedDirectory.GetHashCode() ^ _installedServiceName.GetHashCode() ^ _installedServiceOption.GetHashCode();
+                }
+
+                if (settingsFileContentsHashValue != hashOfServiceConfigArgs)
+                {
+                    _settingsChanged = true;
+                }
+
+                // Both paths depend on _installDirectory. If initialization fails before this
+                // point, they stay null.
+                _pathToUpcomingConfigurationFile = Path.Combine(_installDirectory, Constants.ActualFileName);
+                _sysmonBinaryPath = Path.Combine(_installDirectory, _executableName);
+
+                currentStatus = null;
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonLogCollectoInitializedSuccessfully, false);
+            }
+            catch (System.Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileInitializingSysmonFilters, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+        /// <summary>
+        /// Looks up an installed service whose name equals or starts with a candidate name,
+        /// ignoring case, and returns its registered image path. Returns null when no service
+        /// matches or the lookup fails.
+        /// </summary>
+        private string FindServiceExecutablePath(string serviceName)
+        {
+            string result = null;
+
+            try
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExtractingSysmonPaths, true);
+
+                // The default platform name is always a candidate. The name from the tag is only
+                // added to it.
+                List<string> candidateNames = new List<string>() { Constants.Platform}; // Varsayılan
+
+                if (!TextHelper.IsNullOrBlank(serviceName))
+                    candidateNames.Add(serviceName); 
+
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.PossibleNames + string.Join(Constants.Space, candidateNames) + Constants.Path, true);
+
+                ServiceController svc = null;
+                var services = ServiceController.GetServices();
+                // Every service is checked and later matches overwrite earlier ones, so when
+                // several match, the last one in enumeration order is used.
+                for (int i = 0; i < services.Length; i++) 
+                {
+                    var service = services[i];
+                    if (candidateNames.Any(name => name.ToLower().Equals(service.ServiceName.ToLower()) || service.ServiceName.ToLower().StartsWith(name.ToLower())))
+                        svc = service;
+                }
+
+                if (svc != null)
+                {
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonServiceWasFound + svc.ServiceName + Constants.OkBaseFolder, true);
+
+                    // Single quotes in the service name are escaped, because the name is embedded
+                    // in a quoted WQL string.
+                    using (ManagementObjectSearcher mos = new ManagementObjectSearcher(Constants.SelectPathnameFromWin32ServiceWhere + svc.ServiceName.Replace("'", "\\'") + Constants.CloseBracketQuote))
+                    {
+                        ManagementObject mo = mos.Get().Cast<ManagementObject>().FirstOrDefault();
+                        if (mo != null)
+                        {
+                            // This is the raw Win32_Service PathName, which can include quotes and
+                            // command-line arguments after the executable.
+                            result = mo[Constants.PathName].ToString();
+                        }
+                    }
+                }
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonServicesArgument + result + Constants.BaseFolder, false);
+
+            }
+            catch (System.Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurrredWhilePaths, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+            return result;
+        }
+        /// <summary>
+        /// True when a service is named like the file name of the argument without its extension,
+        /// ignoring case. The lambda sets the captured flag as a side effect, and the final
+        /// assignment replaces it.
+        /// </summary>
+        private bool IsServiceInstalled(string hashPath)
+        {
+            var isServiceInstalled = false;
+            try
+            {
+                isServiceInstalled = ServiceController.GetServices().ToList().Where((x) =>
+                {
+                    try
+                    {
+                        // Only the file name part is compared, so passing a bare service name
+                        // works as well as a full path.
+                        isServiceInstalled = x.ServiceName.ToLower() == Path.GetFileNameWithoutExtension(hashPath).ToLower();
+                    }
+                    catch (Exception e)
+                    {
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurreedWhileFetchingAll, false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+                    }
+                    return isServiceInstalled;
+                }).FirstOrDefault() != null;
+
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccuredWhilePurging, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+
+            return isServiceInstalled;
+        }
+        /// <summary>
+        /// True only when a service named like the argument's file name, without extension, exists
+        /// and is currently Running.
+        /// </summary>
+        private bool IsServiceRunning(string hashPath)
+        {
+            bool isRunning = false;
+            try
+            {
+                var service = ServiceController.GetServices().ToList().Where((x) =>
+                {
+                    try
+                    {
+                        isRunning = x.ServiceName.ToLower() == Path.GetFileNameWithoutExtension(hashPath).ToLower();
+                    }
+                    catch (Exception e)
+                    {
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurreedWhileFetchingAll, false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+                    }
+
+                    return isRunning;
+                }).FirstOrDefault();
+
+                // The lambda left its own last comparison result in this variable, so it is reset
+                // before the status is checked.
+                isRunning = false;
+
+                if (service != null && service.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+                {
+                    isRunning = true;
+                }
+
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileLookingForSysmon, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+
+            return isRunning;
+        }
+
+        /// <summary>
+        /// Starts the service named after the executable's file name, if it is not already running.
+        /// It waits up to 10 seconds, and a timeout or start failure is only logged.
+        /// </summary>
+        private void StartService(string serviceExecutablePath)
+        {
+            try
+            {
+                var service = ServiceController.GetServices().ToList().Where((x) =>
+                {
+                    bool svcFound = false;
+                    try
+                    {
+                        svcFound = x.ServiceName.ToLower() == Path.GetFileNameWithoutExtension(serviceExecutablePath).ToLower();
+
+                    }
+                    catch (Exception e)
+                    {
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileFetchingAll, false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+                    }
+
+                    return svcFound;
+                }).FirstOrDefault();
+
+                if (service != null && service.Status != ServiceControllerStatus.Running)
+                {
+                    try
+                    {
+                        service.Start();
+                        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+                    }
+                    catch (Exception e)
+                    {
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.CouldNotStartSysmonService, false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                        AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccuredDuringStartingSysmon, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+        /// <summary>
+        /// Overwrites the destination and creates its folder if needed. Failures are logged and
+        /// rethrown, so Main stops before installing and the hash is not persisted, which makes the
+        /// next pass retry.
+        /// </summary>
+        private void ProtectedFileCopy(string source, string destination)
+        {
+            try
+            {
+                if (!Directory.Exists(Path.GetDirectoryName(destination)))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(destination));
+                }
+                File.Copy(source, destination, true);
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileCopyingSysmonFile, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+                throw;
+            }
+        }
+        /// <summary>
+        /// Sets the install, reinstall and not-running flags for Main. All three are reset on both
+        /// paths, so no flag carries over from the previous source.
+        /// </summary>
+        private void CollectFilterConfigAndHashesV1()
+        {
+            try
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.CollectingFilterConfiguration, true);
+
+                if (!TextHelper.IsNullOrBlank(_serviceExecutablePath))
+                {
+                    bool? isRunning = IsServiceRunning(_serviceExecutablePath);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.ServiceInstalled, _serviceExecutablePath, isRunning), true);
+
+                    _shouldInstall = false;
+                    _shouldReinstall = false;
+                    _sysmonNotRunning = false;
+
+                    // When the service was found by its path, only the not-running flag can be
+                    // set. Install and reinstall are never chosen here.
+                    if (isRunning == false)
+                    {
+                        _sysmonNotRunning = true;
+                    }
+
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.SysmonNotFoundTrigger, _sysmonNotRunning), false);
+                }
+                else
+                {
+                    bool isServiceRunning = TextHelper.IsNullOrBlank(_installedServiceName) ? false : IsServiceRunning(_installedServiceName);
+                    bool isSysmonInstalled = TextHelper.IsNullOrBlank(_installedServiceName) ? false : IsServiceInstalled(_installedServiceName);
+
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.PulledSysmonServiceRunningTrigger, _installedServiceName, isServiceRunning), true);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.PulledSysmonServiceInstalledTrigger, _installedServiceName, isSysmonInstalled), true);
+
+                    _shouldInstall = false;
+                    _shouldReinstall = false;
+                    _sysmonNotRunning = false;
+                    // The checks go in priority order: a missing record or missing service means
+                    // install, changed settings mean reinstall, and only otherwise can "not
+                    // running" be set.
+                    if (_installedExecutableName == null || !isSysmonInstalled)
+                    {
+                        _shouldInstall = true;
+                    }
+                    else if (_settingsChanged)
+                    {
+                        _shouldReinstall = true;
+                    }
+                    else if (!isServiceRunning)
+                    {
+                        _sysmonNotRunning = true;
+                    }
+
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.PurgeSysmonTrigger, _shouldInstall), false);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.HashesNotMatchColon, _shouldReinstall), false);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.SysmonNotFoundTrigger, _sysmonNotRunning), false);
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurreedWhilePulling, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+        /// <summary>
+        /// Applies one source's filter config when any flag is set or the config hash differs from
+        /// the stored one. Exceptions are logged, not rethrown.
+        /// </summary>
+        private void Main(JObject filterConfig, string sourceName, string hash)
+        {
+            try
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.UpdatingSysmon, false);
+                string hashInFilterConfig = filterConfig[Constants.AgentSettingsKeyV1Md5Key]?.ToString();
+                // With no hash in the filter config, the hash never counts as changed. With a hash
+                // and no stored value, it counts as changed.
+                var hashChanged = hashInFilterConfig != null ? !hashInFilterConfig.Equals(hash) : false;
+
+                if (_shouldInstall || _shouldReinstall || _sysmonNotRunning || hashChanged)
+                {
+                    // The config file is written before any branch, so every later install or
+                    // apply uses this source's content.
+                    WriteConfigurationFile(_pathToUpcomingConfigurationFile, JsonExtensions.GetPropertyString(filterConfig, Constants.ConfigurationContentKey));
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.FileCopiedSysmonConfigTo + _pathToUpcomingConfigurationFile + Constants.CloseSuccessfully, true);
+
+                    if (!TextHelper.IsNullOrBlank(_serviceExecutablePath))
+                    {
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.FilePathSysmon + _serviceExecutablePath + Constants.Points, true);
+
+                        // An existing service only gets its config reapplied, and only when it is
+                        // not running or the hash changed. Settings changes alone do nothing on
+                        // this path.
+                        if (File.Exists(_sysmonBinaryPath) && File.Exists(_pathToUpcomingConfigurationFile) && (_sysmonNotRunning || hashChanged))
+                        {
+                            AVLog.Log(LogSource.SysmonLogCollector, Constants.CopyingSysmonFileStart, true);
+
+                            ApplySysmonConfiguration(_sysmonBinaryPath, _pathToUpcomingConfigurationFile);
+                            AVLog.Log(LogSource.SysmonLogCollector, Constants.CopyingSysmonFile, true);
+                        }
+                    }
+                    else
+                    {
+                        // The bundled binary is copied over the target path on every run of this
+                        // path, before the branch is chosen.
+                        ProtectedFileCopy(Path.Combine(AppPaths2.GetConfigDir(), Constants.DOTNETdotEXE), _sysmonBinaryPath);
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.CopyingSysmonTo + _sysmonBinaryPath + Constants.Successfully_, true);
+
+                        if (File.Exists(_sysmonBinaryPath) && File.Exists(_pathToUpcomingConfigurationFile))
+                        {
+                            // Only one branch runs, in the same priority order as the flags.
+                            // Reinstall removes the recorded executable before installing the new
+                            // one.
+                            if (_shouldInstall)
+                            {
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ShouldPurgeSysmonFilter, true);
+                                InstallSysmon(_sysmonBinaryPath, _pathToUpcomingConfigurationFile, _executableName, _serviceOption);
+                                UpdateSysmonSettingsFile(_pathToSysmonSettingsFile);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ShouldPurgeSysmonFilterSucceesfull, true);
+                            }
+                            else if (_shouldReinstall)
+                            {
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ShouldUpdatedSysmonConfig, true);
+                                PurgeSysmon(_installedExecutableName, _sysmonDataDir);
+                                InstallSysmon(_sysmonBinaryPath, _pathToUpcomingConfigurationFile, _executableName, _serviceOption);
+                                UpdateSysmonSettingsFile(_pathToSysmonSettingsFile);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ShouldUpdatedSysmonConfigSuccessfulllyFinished, true);
+                            }
+                            else if (_sysmonNotRunning)
+                            {
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.SaveSysmonEngineFileTo, true);
+                                ApplySysmonConfiguration(_sysmonBinaryPath, _pathToUpcomingConfigurationFile);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.SavingSysmonHaveFinished, true);
+                            }
+                            else if (hashChanged)
+                            {
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.StoreSysmonLogSourceProvider, true);
+                                ApplySysmonConfiguration(_sysmonBinaryPath, _pathToUpcomingConfigurationFile);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.StoringSysmoonLogSucccessfullyDone, true);
+                            }
+                            AVLog.Log(LogSource.SysmonLogCollector, Constants.UpdatingActualSysmonBinary, false);
+                        }
+                    }
+
+                    // The service is started and the hash stored even when no branch above ran,
+                    // for example when a file check failed.
+                    StartService(_sysmonBinaryPath);
+                    PersistSysmonHash(sourceName, hashInFilterConfig);
+
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonSettingsFileUpdated, false);
+                }
+                else
+                {
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.CurrentlyInstalledSysmonNotUpdated, false);
+                }
+            }
+            catch (System.Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredDuringSysmonMonitoring, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+
+        /// <summary>
+        /// Runs the binary's install command with the given config, then sets the service option.
+        /// Does nothing when the binary is missing. Failures are logged only.
+        /// </summary>
+        private void InstallSysmon(string sysmonBinaryPath, string configurationFilePath, string executableName, string serviceOption)
+        {
+            try
+            {
+                if (File.Exists(sysmonBinaryPath))
+                {
+                    ProcessStartInfo startInfo = new ProcessStartInfo(Constants.Otcihs + sysmonBinaryPath + Constants.Otcihs);
+                    startInfo.Arguments = Constants.InstallArgumentsPrefix + configurationFilePath + Constants.Otcihs;
+                    startInfo.CreateNoWindow = true;
+                    startInfo.UseShellExecute = false;
+                    startInfo.RedirectStandardOutput = true;
+
+                    var process = Process.Start(startInfo);
+                    // Standard output is drained before WaitForExit, so the child cannot block on
+                    // a full output pipe while the agent waits for it to exit.
+                    while (!process.StandardOutput.EndOfStream)
+                    {
+                        string line = process.StandardOutput.ReadLine();
+                        Console.WriteLine(line);
+                    }
+                    process.WaitForExit();
+                    // The service has to exist before it can be configured, so this runs only
+                    // after the installer has exited.
+                    ConfigureSysmonService(executableName, serviceOption);
+                    process.Dispose();
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileInstallingSysmon, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+
+        /// <summary>
+        /// Applies the service option through the service control tool, using the lowercased
+        /// executable name without its extension as the service name. A blank option is logged and
+        /// skipped.
+        /// </summary>
+        private void ConfigureSysmonService(string executableName, string serviceOption)
+        {
+            try
+            {
+                if (!TextHelper.IsNullOrBlank(serviceOption))
+                {
+                    string serviceName = executableName?.ToLower()?.Replace(Constants.ExeExtension, "");
+                    ProcessStartInfo startInfo = new ProcessStartInfo(Constants.ServiceControlExecutable);
+                    // Double quotes in the option are backslash-escaped, because the option is
+                    // placed inside a quoted argument.
+                    startInfo.Arguments = Constants.ServiceConfigArgumentsPrefix + serviceName + Constants.ServiceConfigArgumentsSeparator + serviceOption.Replace("\"", "\\\"") + Constants.Otcihs;
+                    startInfo.CreateNoWindow = true;
+                    startInfo.UseShellExecute = false;
+
+                    var process = Process.Start(startInfo);
+                    process.WaitForExit();
+                    process.Dispose();
+                    startInfo = null;
+
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ServiceConfiguredPrefix + serviceOption + Constants.ServiceConfiguredSuffix, true);
+                }
+                else
+                {
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ServiceOptionNotSupplied, false);
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileConfiguringSysmonService, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+
+        /// <summary>
+        /// Uninstalls using the copy in the Windows folder, deletes that copy, then deletes the
+        /// data folder, which holds the settings record and the hashes. The next enabled pass then
+        /// sees a fresh install. Nothing happens when the copy is absent.
+        /// </summary>
+        private void PurgeSysmon(string executableName, string dataDirectory)
+        {
+            try
+            {
+                string installedBinary = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), executableName);
+                installedBinary = Environment.ExpandEnvironmentVariables(installedBinary);
+
+                if (File.Exists(installedBinary))
+                {
+                    var process = Process.Start(new ProcessStartInfo(Constants.Otcihs + installedBinary + Constants.Otcihs)
+                    {
+                        Arguments = Constants.UninstallArguments,
+                        CreateNoWindow = true,
+                        UseShellExecute = false
+                    });
+                    process.WaitForExit();
+                    File.Delete(installedBinary);
+                    // Deleting the data folder takes the settings file with it. It must stay after
+                    // the uninstall, so a failed uninstall throws before the record is lost.
+                    Directory.Delete(dataDirectory, true);
+                    process.Dispose();
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhilePurgingSysmon, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+
+        /// <summary>
+        /// Empty or null contents leave any existing file unchanged, and the old config is then
+        /// applied. Other failures are rethrown to abort Main.
+        /// </summary>
+        private void WriteConfigurationFile(string configurationFilePath, string contents)
+        {
+            try
+            {
+                FileInfo configurationFileInfo = new FileInfo(configurationFilePath);
+                if (!Directory.Exists(configurationFileInfo.Directory.FullName))
+                {
+                    configurationFileInfo.Directory.Create();
+                }
+
+                if (!string.IsNullOrEmpty(contents))
+                {
+
+                    if (File.Exists(configurationFilePath))
+                    {
+                        File.Delete(configurationFilePath);
+                    }
+
+                    File.WriteAllText(configurationFilePath, contents);
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredSavingSysmonFile, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Reapplies a config through the copy in the Windows folder that has the same file name as
+        /// the given binary, not through the given path. Nothing happens when that copy is absent.
+        /// </summary>
+        private void ApplySysmonConfiguration(string sysmonBinaryPath, string configurationFilePath)
+        {
+            try
+            {
+                string installedBinary = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), Path.GetFileName(sysmonBinaryPath));
+                installedBinary = Environment.ExpandEnvironmentVariables(installedBinary);
+
+                if (File.Exists(installedBinary))
+                {
+                    ProcessStartInfo startInfo = new ProcessStartInfo(Constants.Pattern + installedBinary + Constants.Otcihs);
+                    startInfo.Arguments = Constants.ApplyConfigArgumentsPrefix + configurationFilePath + Constants.Otcihs;
+                    startInfo.CreateNoWindow = true;
+                    startInfo.UseShellExecute = false;
+                    startInfo.RedirectStandardOutput = true;
+
+                    var process = Process.Start(startInfo);
+                    // The output is drained before waiting, for the same pipe reason as during
+                    // install.
+                    while (!process.StandardOutput.EndOfStream)
+                    {
+                        string line = process.StandardOutput.ReadLine();
+                        Console.WriteLine(line);
+                    }
+                    process.WaitForExit();
+                    process.Dispose();
+                }
+            }
+            catch (Exception e)
+            {
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileApplyingSysmonConfig, false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
+                AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
+            }
+        }
+    }
+}
