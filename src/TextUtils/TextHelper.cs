@@ -118,9 +118,7 @@ namespace TextUtils
 
                                     try
                                     {
-                                        // This reads the character one past the one that follows
-                                        // the match, not the next character.
-                                        last_char = result.ToLower()[index + kvp.Value.ToLower().Length + 1];
+                                        last_char = result.ToLower()[index + kvp.Value.ToLower().Length];
                                         last_exist = true;
                                     }
                                     catch { };

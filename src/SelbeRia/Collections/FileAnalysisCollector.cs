@@ -6,8 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using SelbeRia.Collections;
-using SelbeRia.Extension;
-using SelbeRia.Services;
 
 namespace SelbeRia.Collections
 {

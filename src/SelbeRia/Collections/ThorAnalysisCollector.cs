@@ -123,7 +123,7 @@ namespace SelbeRia.Collections
                             }
 
                             // Validamos el retorno de los datos
-                            if (responseData == null || JsonExtensions.GetPropertyString(responseData, "payload") == null || JsonExtensions.GetPropertyString(responseData, "folder") == null)
+                            if (responseData == null || JsonExtensions.GetNestedObject(responseData, "payload") == null || JsonExtensions.GetPropertyString(responseData, "folder") == null)
                             {
                                 AVLog.Log(LogSource.ThorAnalysisCollector, "ID=" + idTrace + "; No hay url disponible", false);
                                 continue;
