@@ -9,7 +9,8 @@ namespace ServiceHosting
             // Blocks until the service stops. The waiter is passed to the host, which is expected
             // to hand it on to the Scheduler.
             System.ServiceProcess.ServiceBase.Run(new SelbeRia.SelbeRia(waiter){
-                ServiceName = ServiceEntry.ServiceName
+                ServiceName = ServiceEntry.ServiceName,
+                CanPauseAndContinue = true
             });
         }
     }

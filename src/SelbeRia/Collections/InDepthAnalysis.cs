@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SelbeRia.Helpers;
@@ -48,11 +49,12 @@ namespace SelbeRia.Collections
                 {
                     try
                     {
-                        // Processes whose module cannot be read (access denied, already exited)
-                        // are left out of the report.
+                        // Processes whose executable cannot be read (access denied, already
+                        // exited, kernel threads named instead of a file) are left out of the
+                        // report.
                         string path = p.MainModule.FileName;
 
-                        if (!String.IsNullOrEmpty(path))
+                        if (File.Exists(path))
                         {
                             processes.Add(new JObject()
                             {

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using AppPaths;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// The agent keeps its settings, folders and instances process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SelbeRia.Tests
+{
+    /// <summary>
+    /// The agent as the tests run it: its install folder is the test output folder, its settings
+    /// the shipped settings.json with the test's changes.
+    /// </summary>
+    static class TestEnvironment
+    {
+        public static readonly string RepoRoot = FindRepoRoot();
+
+        static string FindRepoRoot()
+        {
+            string folder = AppPaths2.GetInstallFolder();
+            while (!File.Exists(Path.Combine(folder, "SelbeRia.slnx")))
+            {
+                folder = Path.GetDirectoryName(folder.TrimEnd('/'));
+            }
+            return folder;
+        }
+
+        /// <summary>
+        /// Writes the shipped settings with the given keys changed; every server address points at
+        /// the given stand-in.
+        /// </summary>
+        public static void WriteSettings(StandInServer server, params string[] keysAndValues)
+        {
+            JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(RepoRoot, "src", "settings.json")));
+            foreach (JProperty property in settings.Properties().ToList())
+            {
+                string value = property.Value.ToString();
+                if (server != null && value.StartsWith("http://127.0.0.1:8085/"))
+                {
+                    property.Value = value.Replace("http://127.0.0.1:8085/", server.Prefix);
+                }
+            }
+            for (int i = 0; i < keysAndValues.Length; i += 2)
+            {
+                settings[keysAndValues[i]] = keysAndValues[i + 1];
+            }
+            File.WriteAllText(Path.Combine(AppPaths2.GetInstallFolder(), "settings.json"), settings.ToString());
+        }
+
+        /// <summary>
+        /// Copies the helper stand-in into the agent folder under every name the agent starts.
+        /// </summary>
+        public static void InstallHelpers()
+        {
+            Run("bash", Path.Combine(RepoRoot, "stubs", "install") + " " + AppPaths2.GetInstallFolder());
+        }
+
+        public static void Run(string program, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        /// <summary>
+        /// The log text of one source, once its writer has saved it (every two seconds).
+        /// </summary>
+        public static string ReadLog(string source, string expected)
+        {
+            string folder = Path.Combine(AppPaths2.GetLogsDirectory(), source);
+            string text = "";
+            for (int i = 0; i < 40 && !text.Contains(expected); i++)
+            {
+                Thread.Sleep(250);
+                text = Directory.Exists(folder) ? string.Concat(Directory.GetFiles(folder).Select(File.ReadAllText)) : "";
+            }
+            return text;
+        }
+    }
+
+    /// <summary>
+    /// The server stand-in (stubs/Server) run on a free port of 127.0.0.1 with a folder of reply
+    /// files of its own.
+    /// </summary>
+    sealed class StandInServer : IDisposable
+    {
+        private readonly Process _process;
+
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+        public string Prefix { get; }
+
+        public StandInServer()
+        {
+            Directory.CreateDirectory(Folder);
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+
+            string server = Directory.GetFiles(Path.Combine(TestEnvironment.RepoRoot, "stubs", "Server", "bin"), "Server.exe", SearchOption.AllDirectories).First();
+            _process = Process.Start(new ProcessStartInfo("mono", server + " " + Prefix + " " + Folder) { UseShellExecute = false, RedirectStandardOutput = true });
+            _process.StandardOutput.ReadLine();
+        }
+
+        /// <summary>
+        /// The reply to a POST whose body has this value, or the file a GET of this path answers.
+        /// </summary>
+        public void Reply(string name, string content)
+        {
+            string path = Path.Combine(Folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+        }
+
+        /// <summary>
+        /// The bodies of the POSTs received so far.
+        /// </summary>
+        public List<JObject> Received()
+        {
+            string file = Path.Combine(Folder, "received.jsonl");
+            return File.Exists(file) ? File.ReadAllLines(file).Select(l => (JObject)JObject.Parse(l)["body"]).ToList() : new List<JObject>();
+        }
+
+        public JObject ReceivedCommand(string key, string value)
+        {
+            return Received().LastOrDefault(b => (string)b[key] == value);
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.Dispose();
+            Directory.Delete(Folder, true);
+        }
+    }
+}
