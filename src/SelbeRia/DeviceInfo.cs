@@ -72,7 +72,6 @@ namespace SelbeRia
                     }
                 }
                 body.Add("ports", allPorts);
-                allPorts.Clear();
                 allPorts = null;
                 AVLog.Log(LogSource.DeviceInfoCollector, "DeviceInfo::body:" + body.ToString(Newtonsoft.Json.Formatting.None) + ".", true);
             }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using AppPaths;
 using Newtonsoft.Json.Linq;
@@ -55,6 +56,31 @@ namespace SelbeRia.Tests
             File.WriteAllText(Path.Combine(AppPaths2.GetInstallFolder(), "settings.json"), settings.ToString());
         }
 
+        public const string DeviceGuid = "11111111-2222-3333-4444-555555555555";
+
+        /// <summary>
+        /// Settings for a collector's run against the server stand-in, and the Scheduler whose
+        /// interval setters the collectors call.
+        /// </summary>
+        public static Scheduler PrepareAgent(StandInServer server, params string[] keysAndValues)
+        {
+            WriteSettings(server, new[] { "device_guid", DeviceGuid }.Concat(keysAndValues).ToArray());
+            return new Scheduler();
+        }
+
+        /// <summary>
+        /// One of the Scheduler's private interval fields.
+        /// </summary>
+        public static int Interval(Scheduler scheduler, string field)
+        {
+            return (int)typeof(Scheduler).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scheduler);
+        }
+
+        public static JObject ReadJson(params string[] pathParts)
+        {
+            return JObject.Parse(File.ReadAllText(Path.Combine(new[] { AppPaths2.GetInstallFolder() }.Concat(pathParts).ToArray())));
+        }
+
         /// <summary>
         /// Copies the helper stand-in into the agent folder under every name the agent starts.
         /// </summary>
@@ -71,6 +97,11 @@ namespace SelbeRia.Tests
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
             }
+        }
+
+        public static void ClearLog(string source)
+        {
+            AppPaths2.EmptyFolderContents(Path.Combine(AppPaths2.GetLogsDirectory(), source));
         }
 
         /// <summary>
