@@ -101,7 +101,7 @@ namespace SelbeRia.Tests
 
             string path = Path.Combine(AppPaths2.GetInstallFolder(), "settings.json");
             File.WriteAllText(path, "{ not json");
-            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(1));
+            TestEnvironment.Stamp(path);
             Assert.Equal("second", SettingsProvider.GetInstance().GetSetting("use_server"));
             Assert.Contains("Could not read settings file", TestEnvironment.ReadLog("SettingsProvider", "Could not read settings file"));
             TestEnvironment.WriteSettings(null);

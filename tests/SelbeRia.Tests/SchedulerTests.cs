@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Threading;
 using AppPaths;
 using Newtonsoft.Json.Linq;
@@ -89,10 +88,7 @@ namespace SelbeRia.Tests
             Assert.True(waiter.WaitOne(0));
 
             // Both schedulers' passes, which end with this collector, are over before the next test.
-            for (int i = 0; i < 40 && Regex.Matches(TestEnvironment.ReadLog("GenericArtifactsCollector", "Giving up"), "Giving up").Count < 2; i++)
-            {
-                Thread.Sleep(250);
-            }
+            TestEnvironment.ReadLog("GenericArtifactsCollector", "Giving up", 2);
         }
 
         [Fact]

@@ -53,7 +53,21 @@ namespace SelbeRia.Tests
             {
                 settings[keysAndValues[i]] = keysAndValues[i + 1];
             }
-            File.WriteAllText(Path.Combine(AppPaths2.GetInstallFolder(), "settings.json"), settings.ToString());
+            string path = Path.Combine(AppPaths2.GetInstallFolder(), "settings.json");
+            File.WriteAllText(path, settings.ToString());
+            Stamp(path);
+        }
+
+        private static DateTime _lastStamp = DateTime.UtcNow;
+
+        /// <summary>
+        /// Gives the file a write time of its own, a second past the last one, so that the
+        /// settings are read again however fast the tests write them.
+        /// </summary>
+        public static void Stamp(string path)
+        {
+            _lastStamp = (DateTime.UtcNow > _lastStamp ? DateTime.UtcNow : _lastStamp).AddSeconds(1);
+            File.SetLastWriteTimeUtc(path, _lastStamp);
         }
 
         public const string DeviceGuid = "11111111-2222-3333-4444-555555555555";
@@ -105,13 +119,14 @@ namespace SelbeRia.Tests
         }
 
         /// <summary>
-        /// The log text of one source, once its writer has saved it (every two seconds).
+        /// The log text of one source, once its writer has saved the expected text (every two
+        /// seconds) the given number of times, or after ten seconds.
         /// </summary>
-        public static string ReadLog(string source, string expected)
+        public static string ReadLog(string source, string expected, int times = 1)
         {
             string folder = Path.Combine(AppPaths2.GetLogsDirectory(), source);
             string text = "";
-            for (int i = 0; i < 40 && !text.Contains(expected); i++)
+            for (int i = 0; i < 40 && text.Split(new[] { expected }, StringSplitOptions.None).Length <= times; i++)
             {
                 Thread.Sleep(250);
                 text = Directory.Exists(folder) ? string.Concat(Directory.GetFiles(folder).Select(File.ReadAllText)) : "";
