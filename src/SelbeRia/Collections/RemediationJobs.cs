@@ -63,7 +63,7 @@ namespace SelbeRia.Collections
 
                         try
                         {
-                            uint hive = GetHive(o.GetString("Hive"));
+                            uint hive = SecurityControlCollector.GetHive(o.GetString("Hive"));
                             string key = o.GetString("Key");
 
                             RegWMIHelper.CreateRegKey(hive, key);
@@ -131,30 +131,6 @@ namespace SelbeRia.Collections
             catch
             {
                 return null;
-            }
-        }
-
-        /// <summary>
-        /// Map a hive name (long or short form, any case) to its registry handle
-        /// </summary>
-        private static uint GetHive(string hive)
-        {
-            switch ((hive ?? "").ToUpperInvariant())
-            {
-                case "HKEY_CLASSES_ROOT":
-                case "HKCR":
-                    return 0x80000000;
-                case "HKEY_CURRENT_USER":
-                case "HKCU":
-                    return 0x80000001;
-                case "HKEY_LOCAL_MACHINE":
-                case "HKLM":
-                    return 0x80000002;
-                case "HKEY_USERS":
-                case "HKU":
-                    return 0x80000003;
-                default:
-                    throw new ArgumentException("Unknown registry hive '" + hive + "'");
             }
         }
     }

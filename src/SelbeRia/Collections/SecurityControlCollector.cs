@@ -131,9 +131,10 @@ namespace SelbeRia.Collections
         }
 
         /// <summary>
-        /// Map a hive name (long or short form, any case) to its registry handle
+        /// Map a hive name (long or short form, any case) to its registry handle; the remediation
+        /// jobs name their hives the same way
         /// </summary>
-        private static uint GetHive(string hive)
+        internal static uint GetHive(string hive)
         {
             switch ((hive ?? "").ToUpperInvariant())
             {
