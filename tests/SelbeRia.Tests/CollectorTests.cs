@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using AppPaths;
 using FileHashing;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using SelbeRia.Autoruns;
 using SelbeRia.Collections;
@@ -19,6 +20,10 @@ namespace SelbeRia.Tests
     /// </summary>
     public class CollectorTests : IDisposable
     {
+        private const string TestKey = @"Software\SelbeRiaTests";
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private const string TestUser = "S-1-5-21-SelbeRiaTests";
+
         private readonly StandInServer _server = new StandInServer();
 
         public CollectorTests()
@@ -29,6 +34,9 @@ namespace SelbeRia.Tests
         public void Dispose()
         {
             _server.Dispose();
+            Registry.LocalMachine.DeleteSubKeyTree(TestKey, false);
+            Registry.Users.DeleteSubKeyTree(TestUser, false);
+            Registry.LocalMachine.OpenSubKey(RunKey, true)?.DeleteValue("SelbeRiaTests", false);
         }
 
         [Fact]
@@ -193,64 +201,91 @@ namespace SelbeRia.Tests
             Assert.Equal(8, TestEnvironment.Interval(scheduler, "_genericArtifactsJobInterval"));
         }
 
-        /// <summary>
-        /// Under Mono the registry is reached through WMI, which throws: each control records the
-        /// error, as a control with an unknown hive does.
-        /// </summary>
         [Fact]
-        public void SecurityControlRecordsEachControlsError()
+        public void SecurityControlComparesEachControlWithTheRegistry()
         {
             Scheduler scheduler = TestEnvironment.PrepareAgent(_server);
-            _server.Reply("GetSecurityControlConfig.json",
-                "[{\"Id\":\"c1\",\"interval\":\"9\",\"Hive\":\"HKLM\",\"Key\":\"K\",\"ValueName\":\"V\",\"Expected\":\"1\"},{\"Id\":\"c2\",\"interval\":\"11\",\"Hive\":\"HKXX\"}]");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TestKey))
+            {
+                key.SetValue("On", "1");
+                key.SetValue("Off", "0");
+            }
+            _server.Reply("GetSecurityControlConfig.json", new JArray(
+                new JObject { { "Id", "c1" }, { "interval", "9" }, { "Hive", "HKLM" }, { "Key", TestKey }, { "ValueName", "On" }, { "Expected", "1" } },
+                new JObject { { "Id", "c2" }, { "interval", "10" }, { "Hive", "HKEY_LOCAL_MACHINE" }, { "Key", TestKey }, { "ValueName", "Off" }, { "Expected", "1" } },
+                new JObject { { "Id", "c3" }, { "interval", "11" }, { "Hive", "HKXX" } }).ToString());
 
             new SecurityControlCollector().ThreadCollection();
 
             JArray controls = (JArray)_server.ReceivedCommand("Command", "SubmitSecurityControls")["Controls"];
-            Assert.Equal(new[] { "c1", "c2" }, controls.Select(c => (string)c["Id"]));
-            Assert.Equal(new NotImplementedException().Message, (string)controls[0]["Error"]);
-            Assert.Contains("HKXX", (string)controls[1]["Error"]);
+            Assert.Equal(new[] { "c1", "c2", "c3" }, controls.Select(c => (string)c["Id"]));
+            Assert.Equal(new[] { "1", "0" }, controls.Take(2).Select(c => (string)c["Actual"]));
+            Assert.Equal(new[] { true, false }, controls.Take(2).Select(c => (bool)c["Compliant"]));
+            Assert.Contains("HKXX", (string)controls[2]["Error"]);
             Assert.Equal(11, TestEnvironment.Interval(scheduler, "_securityControlCollectInterval"));
         }
 
         [Fact]
-        public void RemediationJobsReportEachJobsOutcome()
+        public void RemediationJobsWriteEachValueAndReportEachOutcome()
         {
             TestEnvironment.PrepareAgent(_server);
-            _server.Reply("GetRemediationJobs.json", "[{\"Id\":\"j1\",\"Hive\":\"HKLM\",\"Key\":\"K\",\"ValueName\":\"V\",\"Value\":\"1\"}]");
+            _server.Reply("GetRemediationJobs.json", new JArray(
+                new JObject { { "Id", "j1" }, { "Hive", "HKLM" }, { "Key", TestKey + @"\Remediation" }, { "ValueName", "V" }, { "Value", "1" } },
+                new JObject { { "Id", "j2" }, { "Hive", "HKXX" }, { "Key", "K" }, { "ValueName", "V" }, { "Value", "1" } }).ToString());
 
             new RemediationJobs().ThreadCollection();
 
-            JToken result = _server.ReceivedCommand("Command", "SubmitRemediationResults")["Results"].Single();
-            Assert.Equal("j1", (string)result["Id"]);
-            Assert.False((bool)result["Success"]);
-            Assert.Equal(new NotImplementedException().Message, (string)result["Error"]);
+            JArray results = (JArray)_server.ReceivedCommand("Command", "SubmitRemediationResults")["Results"];
+            Assert.Equal(new[] { true, false }, results.Select(r => (bool)r["Success"]));
+            Assert.Contains("HKXX", (string)results[1]["Error"]);
+            Assert.Equal("1", Registry.LocalMachine.OpenSubKey(TestKey + @"\Remediation").GetValue("V"));
         }
 
         [Fact]
-        public void AutorunsSetsItsIntervalThenLogsTheRegistryFailure()
+        public void AutorunsSendsTheRunEntriesWithEnvironmentValuesReplaced()
         {
             Scheduler scheduler = TestEnvironment.PrepareAgent(_server);
             _server.Reply("GetAutorunsConfig.json", "[{\"interval\":\"7\"}]");
-            TestEnvironment.ClearLog("AutorunsCollector");
+            Environment.SetEnvironmentVariable("SELBERIA_RUN_DIR", "/opt/SelberiaRunDir");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RunKey))
+            {
+                key.SetValue("SelbeRiaTests", "/opt/SelberiaRunDir/updater.exe --quiet");
+            }
 
-            new AutorunsCollector().ThreadCollection();
+            try
+            {
+                new AutorunsCollector().ThreadCollection();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SELBERIA_RUN_DIR", null);
+            }
 
+            JToken entry = _server.ReceivedCommand("Command", "SubmitAutoruns")["Autoruns"].Single(a => (string)a["Name"] == "SelbeRiaTests");
+            Assert.Equal(RunKey, (string)entry["Key"]);
+            Assert.Equal("%selberia_run_dir%/updater.exe --quiet", (string)entry["Command"]);
             Assert.Equal(7, TestEnvironment.Interval(scheduler, "_autorunsCollectInterval"));
-            Assert.Contains(new NotImplementedException().Message, TestEnvironment.ReadLog("AutorunsCollector", new NotImplementedException().Message));
-            Assert.Null(_server.ReceivedCommand("Command", "SubmitAutoruns"));
         }
 
+        /// <summary>
+        /// Every Office application of every version under each user hive is reported; a missing
+        /// setting reads as 0. Mono's registry gives key names lower-cased.
+        /// </summary>
         [Fact]
-        public void MacroInfoLogsTheRegistryFailure()
+        public void MacroInfoSendsEachUsersOfficeMacroSettings()
         {
             TestEnvironment.PrepareAgent(_server);
-            TestEnvironment.ClearLog("MacroInfoCollector");
+            using (RegistryKey key = Registry.Users.CreateSubKey(TestUser + @"\Software\Microsoft\Office\16.0\Word\Security"))
+            {
+                key.SetValue("VBAWarnings", 2, RegistryValueKind.DWord);
+            }
 
             new MacroInfoCollector().ThreadCollection();
 
-            Assert.Contains("GetRegKeys", TestEnvironment.ReadLog("MacroInfoCollector", "GetRegKeys"));
-            Assert.Null(_server.ReceivedCommand("Command", "SubmitMacroInfo"));
+            var settings = _server.ReceivedCommand("Command", "SubmitMacroInfo")["MacroSettings"].Where(m => (string)m["User"] == TestUser.ToLowerInvariant()).ToList();
+            Assert.Equal(new[] { "Word", "Excel", "PowerPoint" }, settings.Select(m => (string)m["Application"]));
+            Assert.All(settings, m => Assert.Equal("16.0", (string)m["Version"]));
+            Assert.Equal(new long[] { 2, 0, 0 }, settings.Select(m => (long)m["VBAWarnings"]));
         }
     }
 }

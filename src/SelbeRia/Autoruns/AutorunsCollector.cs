@@ -66,8 +66,7 @@ namespace SelbeRia.Autoruns
 
                 JArray autoruns = new JArray();
 
-                // A registry failure here (always so under Mono) ends the run in the catch below
-                // and nothing is sent.
+                // A registry failure here ends the run in the catch below and nothing is sent.
                 foreach (string key in new string[] { @"Software\Microsoft\Windows\CurrentVersion\Run", @"Software\Microsoft\Windows\CurrentVersion\RunOnce" })
                 {
                     foreach (string name in RegWMIHelper.GetRegKeyValueNames(HKEY_LOCAL_MACHINE, key))

@@ -46,8 +46,7 @@ namespace SelbeRia.Collections
 
                 JArray macroSettings = new JArray();
 
-                // A registry failure here (always so under Mono) ends the run in the catch below
-                // and nothing is sent.
+                // A registry failure here ends the run in the catch below and nothing is sent.
                 foreach (string hive in RegWMIHelper.GetRegKeys(HKEY_USERS, ""))
                 {
                     foreach (string version in RegWMIHelper.GetRegKeys(HKEY_USERS, hive + @"\Software\Microsoft\Office"))
