@@ -1,8 +1,8 @@
-using System.Collections.Generic;
-
 // Stand-in for System.Management.ManagementBaseObject, which Mono does not implement (WMI is a
 // Windows host). Compiled into the agent; a method call's in or out parameters by name. Reading
 // a parameter that was never set throws, as WMI does.
+using System.Collections.Generic;
+
 namespace System.Management
 {
     public class ManagementBaseObject : IDisposable

@@ -1,9 +1,9 @@
-using Microsoft.Win32;
-
 // Stand-in for System.Management.ManagementClass, which Mono does not implement (WMI is a Windows
 // host). Compiled into the agent; it serves only the StdRegProv registry methods the agent calls,
 // done on Mono's own registry. hDefKey is the hive handle, whose values are RegistryHive's. A
 // missing key or value gives a null out value.
+using Microsoft.Win32;
+
 namespace System.Management
 {
     public class ManagementClass : ManagementObject

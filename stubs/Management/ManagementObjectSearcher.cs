@@ -1,7 +1,7 @@
-using System.Collections;
-
 // Stand-in for System.Management.ManagementObjectSearcher, which Mono does not implement (WMI is
 // a Windows host). Compiled into the agent; no WMI class is queryable here, so Get throws.
+using System.Collections;
+
 namespace System.Management
 {
     public class ManagementObjectSearcher : IDisposable
