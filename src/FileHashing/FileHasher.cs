@@ -16,9 +16,11 @@ namespace FileHashing
             string result = null;
             try
             {
-                MD5 md5Hash = MD5.Create();
-                byte[] bytes = File.ReadAllBytes(fileName);
-                result = Crypto.BytesToHexString(md5Hash.ComputeHash(bytes)).ToUpper();
+                using (MD5 md5Hash = MD5.Create())
+                {
+                    byte[] bytes = File.ReadAllBytes(fileName);
+                    result = Crypto.BytesToHexString(md5Hash.ComputeHash(bytes)).ToUpper();
+                }
             }
             catch
             {
@@ -36,9 +38,11 @@ namespace FileHashing
             string result = null;
             try
             {
-                SHA256 sHA256Hash = SHA256.Create();
-                byte[] bytes = File.ReadAllBytes(fileName);
-                result = Crypto.BytesToHexString(sHA256Hash.ComputeHash(bytes)).ToUpper();
+                using (SHA256 sHA256Hash = SHA256.Create())
+                {
+                    byte[] bytes = File.ReadAllBytes(fileName);
+                    result = Crypto.BytesToHexString(sHA256Hash.ComputeHash(bytes)).ToUpper();
+                }
             }
             catch
             {
@@ -56,9 +60,11 @@ namespace FileHashing
             string result = null;
             try
             {
-                SHA1 sHA1Hash = SHA1.Create();
-                byte[] bytes = File.ReadAllBytes(fileName);
-                result = Crypto.BytesToHexString(sHA1Hash.ComputeHash(bytes)).ToUpper();
+                using (SHA1 sHA1Hash = SHA1.Create())
+                {
+                    byte[] bytes = File.ReadAllBytes(fileName);
+                    result = Crypto.BytesToHexString(sHA1Hash.ComputeHash(bytes)).ToUpper();
+                }
             }
             catch
             {

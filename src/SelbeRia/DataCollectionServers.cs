@@ -38,16 +38,17 @@ namespace SelbeRia
                     Logger.Info(StringTable.Get(-209413110 ^ -209412808) + string.Join(StringTable.Get(-895786620 ^ -895786956), AvailableServers) + StringTable.Get(~1319048655 ^ -1319048430), false);
 
 
-                    int currentServerIndex = AvailableServers.FindIndex(o => o == CurrentServer);
+                    // CurrentServer holds an entry's expanded address, so each entry is matched by
+                    // its expansion too. Scanning starts at the entry after the current one.
+                    int currentServerIndex = AvailableServers.FindIndex(o => o == CurrentServer || ChangeServer(o) == CurrentServer) + 1;
 
                     // Start over from the default server if the current one is not listed or is the last one
-                    if (currentServerIndex == -1 || currentServerIndex == AvailableServers.Count - 1) { currentServerIndex = 0; }
+                    if (currentServerIndex == AvailableServers.Count) { currentServerIndex = 0; }
 
                     Logger.Info(StringTable.Get(476862399 ^ 1124369611 ^ 1600705218) + AvailableServers.ElementAt(currentServerIndex) + StringTable.Get(-581463989 ^ -581463703), false);
 
-                    // Scanning starts at the current position, not the one after it. An entry
-                    // equal to the current server or an empty entry is skipped. If no entry
-                    // qualifies, CurrentServer and LastServerChangedTime stay unchanged.
+                    // An entry equal to the current server or an empty entry is skipped. If no
+                    // entry qualifies, CurrentServer and LastServerChangedTime stay unchanged.
                     for (int i = currentServerIndex; i < AvailableServers.Count; i++)
                     {
                         if (!CurrentServer.Equals(AvailableServers[i]) && !String.IsNullOrEmpty(AvailableServers[i]))

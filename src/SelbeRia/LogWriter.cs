@@ -210,7 +210,11 @@ namespace SelbeRia
             Boolean debug = false;
             try
             {
-                string mypath = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName),"DEBUG");
+                string mypath;
+                using (Process current = Process.GetCurrentProcess())
+                {
+                    mypath = Path.Combine(Path.GetDirectoryName(current.MainModule.FileName),"DEBUG");
+                }
                 // Logs debug-only messages when a debugger is attached or a DEBUG file beside the
                 // executable contains "true" in any case.
                 debug = (Debugger.IsAttached || (File.Exists(mypath) && File.ReadAllText(mypath).Trim().ToLower() == "true"));

@@ -18,7 +18,7 @@ namespace StringUtilities
                 Regex.Escape(pattern)
                     .Replace(
                         @"\\\\",
-                        @"[\\\\\\\\]")
+                        @"[\\\\\\\\]{2}")
                     .Replace(
                         @"\*",
                         @"[^\\\\]*") +

@@ -278,14 +278,15 @@ namespace Helper
         }
 
         /// <summary>
-        /// sigcheck64.exe -nobanner "file": a tab-separated header line and one data line.
+        /// sigcheck64.exe -nobanner [-h] [-ct] "file": a header line and one data line, separated by
+        /// tabs with -ct and by commas otherwise; the hash columns come only with -h.
         /// </summary>
         private static int SigCheck(string[] args)
         {
             string file = args.LastOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal));
             if (file == null)
             {
-                throw new ArgumentException("usage: -nobanner \"<file>\"");
+                throw new ArgumentException("usage: -nobanner [-h] [-ct] \"<file>\"");
             }
 
             string company = "";
@@ -305,21 +306,26 @@ namespace Helper
                 // Left as "n/a" below.
             }
 
-            string[] values = new string[]
+            List<string> headers = new List<string> { "Verified", "Date", "Publisher", "Company", "Description", "Product", "File version" };
+            List<string> values = new List<string>
             {
                 "Unsigned",
+                File.GetLastWriteTime(file).ToString("h:mm tt M/d/yyyy", CultureInfo.InvariantCulture),
                 "n/a",
                 OrNa(company),
                 OrNa(description),
                 OrNa(product),
-                OrNa(version),
-                Hash(MD5.Create(), file),
-                Hash(SHA1.Create(), file),
-                Hash(SHA256.Create(), file)
+                OrNa(version)
             };
+            if (args.Contains("-h"))
+            {
+                headers.AddRange(new[] { "MD5", "SHA1", "SHA256" });
+                values.AddRange(new[] { Hash(MD5.Create(), file), Hash(SHA1.Create(), file), Hash(SHA256.Create(), file) });
+            }
 
-            Console.WriteLine("Verified\tPublisher\tCompany\tDescription\tProduct\tFile version\tMD5\tSHA1\tSHA256");
-            Console.WriteLine(string.Join("\t", values.Select(v => "\"" + v + "\"")));
+            string separator = args.Contains("-ct") ? "\t" : ",";
+            Console.WriteLine(string.Join(separator, headers));
+            Console.WriteLine(string.Join(separator, values.Select(v => "\"" + v + "\"")));
             return 0;
         }
 

@@ -18,7 +18,8 @@ namespace SelbeRia.Tests
         /// <summary>
         /// A server that does not answer makes the client move to the next data collection server
         /// (setting "146"), which falls back to the default one (setting "296") when its address
-        /// cannot be built, and the call is tried there.
+        /// cannot be built, and the call is tried there. Where the addresses can be built, each
+        /// switch moves on to the next server of the list.
         /// </summary>
         [Fact]
         public void AServerThatDoesNotAnswerSwitchesToTheDefaultServer()
@@ -36,6 +37,14 @@ namespace SelbeRia.Tests
                     Assert.Equal(server.Prefix + "default", DataCollectionServers.CurrentServer);
                     Assert.NotNull(DataCollectionServers.LastServerChangedTime);
                     Assert.NotNull(server.ReceivedCommand("Command", "Ping"));
+
+                    TestEnvironment.WriteSettings(server, "296", server.Prefix + "api/default", "146", "alpha,beta,gamma");
+                    DataCollectionServers.CurrentServer = "";
+                    foreach (string name in new[] { "alpha", "beta", "gamma" })
+                    {
+                        DataCollectionServers.ChangeCurrentServer();
+                        Assert.Contains(name, DataCollectionServers.CurrentServer);
+                    }
                 }
                 finally
                 {

@@ -66,7 +66,7 @@ namespace SelbeRia.Tests
 
             var reports = _server.Received().Where(b => (string)b["Operation"] == "SubmitSecuritySoftwareReport").ToList();
             Assert.Equal(new[] { "first", "second" }, reports.Select(r => (string)r["Data"]["ScriptName"]));
-            Assert.All(reports, r => Assert.Equal(Environment.MachineName, (string)r["Data"]["DeviceId"]));
+            Assert.All(reports, r => Assert.Equal(TestEnvironment.DeviceGuid, (string)r["Data"]["DeviceId"]));
             Assert.Equal(6, TestEnvironment.Interval(scheduler, "_securitySoftwareCollectInterval"));
         }
 
@@ -91,12 +91,17 @@ namespace SelbeRia.Tests
             _server.Reply("GetSysmonLogFilters.json",
                 "[{\"LogSourceName\":\"main\",\"LogSourceTag\":{\"ServiceName\":\"Sysmon64\",\"MD5\":\"abc123\",\"ConfigurationContent\":\"<Sysmon/>\"}}]");
 
-            new SysmonLogCollector().ThreadCollection();
+            SysmonLogCollector collector = new SysmonLogCollector();
+            collector.ThreadCollection();
 
             Assert.Equal("<Sysmon/>", File.ReadAllText(Path.Combine(installDirectory, "sysmonconfig.xml")));
             Assert.True(File.Exists(Path.Combine(installDirectory, "Sysmon64.exe")));
             Assert.Equal("abc123", File.ReadAllText(Path.Combine(AppPaths2.GetSysmonRootDir(), "HashData", "main.txt")));
             Assert.Equal("Sysmon64", (string)TestEnvironment.ReadJson("Config", "sysmon-events.json")["ServiceName"]);
+
+            // The next pass of the same collector sees the settings it recorded as unchanged.
+            collector.ThreadCollection();
+            Assert.False((bool)typeof(SysmonLogCollector).GetField("_settingsChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(collector));
         }
 
         [Fact]
@@ -122,7 +127,7 @@ namespace SelbeRia.Tests
 
             JObject result = TestEnvironment.ReadJson("Thor", "callResult");
             Assert.Equal("trace-1", (string)result["DomainConfigurationId"]);
-            string scanned = Path.Combine(AppPaths2.GetExecutingDirectory(), "publish", "ThorOld", "thor-latest", "rules.yar");
+            string scanned = Path.Combine(AppPaths2.GetExecutingDirectory(), "publish", "ThorLatest", "thor-latest", "rules.yar");
             Assert.Equal(FileHasher.ComputeSha256(scanned), (string)result["Files"].Single(f => (string)f["Path"] == scanned)["SHA256"]);
             Assert.NotNull(TestEnvironment.ReadJson("thorTime")["trace-1"]);
             Assert.Equal(20, TestEnvironment.Interval(scheduler, "_thorCollectInterval"));

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using AppPaths;
@@ -10,8 +11,8 @@ using Xunit;
 namespace SelbeRia.Tests
 {
     /// <summary>
-    /// When the file analysis and Thor tasks are due, and where the event log and sysmon passes
-    /// stop early.
+    /// When the file analysis and Thor tasks are due, where the event log and sysmon passes stop
+    /// early, and that the event log pass goes on past an invalid configuration.
     /// </summary>
     public class ScheduleRulesTests
     {
@@ -62,13 +63,16 @@ namespace SelbeRia.Tests
             WriteLastRun(timeFile, "t", "LocalLastExecution", DateTime.Now.AddDays(-2));
             Assert.True(Invoke(collector, "isDomainConfigurationActive", "t", "Test", null));
             Assert.False(Invoke(collector, "isDomainConfigurationActive", "t", "Weekly", null));
-            Assert.False(Invoke(collector, "isDomainConfigurationActive", "t", "Daily", null));
+            Assert.True(Invoke(collector, "isDomainConfigurationActive", "t", "Daily", null));
             Assert.True(Invoke(collector, "isDomainConfigurationActive", "t", "Other", ""));
             Assert.False(Invoke(collector, "isDomainConfigurationActive", "t", "Test", "no window"));
+            string format = "yyyy-MM-ddTHH:mm:ss.fff";
+            string window = DateTime.Now.AddHours(-1).ToString(format, CultureInfo.InvariantCulture) + "-" + DateTime.Now.AddHours(1).ToString(format, CultureInfo.InvariantCulture);
+            Assert.True(Invoke(collector, "isDomainConfigurationActive", "t", "Test", window));
         }
 
         [Fact]
-        public void TheEventLogPassStopsWithoutAGuidAndAtAnInvalidConfiguration()
+        public void TheEventLogPassStopsWithoutAGuidAndSkipsAnInvalidConfiguration()
         {
             using (StandInServer server = new StandInServer())
             {
@@ -82,7 +86,7 @@ namespace SelbeRia.Tests
                 AppPaths2.DeleteFile(Path.Combine(AppPaths2.DebugPath(), "EventLogConfig.json"));
                 new EventLogCollector().ThreadCollection();
                 Assert.Single(server.Received());
-                Assert.False(File.Exists(Path.Combine(AppPaths2.DebugPath(), "EventLogConfig.json")));
+                Assert.Equal(JArray.Parse("[1]"), TestEnvironment.ReadJson("EventLogConfig.json")["Configuration"]["id"], JToken.EqualityComparer);
             }
         }
 

@@ -66,6 +66,7 @@ namespace SelbeRia.Tests
             Assert.False(@"C:\Windows\System32\cmd.exe".MatchesWildcard(@"c:\*\cmd.exe"));
             Assert.False(@"C:\Windows\System32\cmd.exe".MatchesWildcard("cmd.exe"));
             Assert.False("cmdXexe".MatchesWildcard("cmd.exe"));
+            Assert.True(@"\\server\share\a.log".MatchesWildcard(@"\\server\share\*.log"));
         }
 
         [Fact]
@@ -104,6 +105,7 @@ namespace SelbeRia.Tests
             Assert.Equal(-1, VersionHelper.CompareVersions("1.9", "1.10"));
             Assert.Equal(1, VersionHelper.CompareVersions("1.2.1", "1.2"));
             Assert.Equal(0, VersionHelper.CompareVersions("1.2", "1.2.0"));
+            Assert.Equal(-1, VersionHelper.CompareVersions("1.2", "1.2.1"));
             // The compare stops at "x", before 5 against 0 could decide it.
             Assert.Equal(0, VersionHelper.CompareVersions("1.x.5", "1.2.0"));
             Assert.Equal(1, VersionHelper.CompareVersions("2.x", "1.0"));

@@ -109,10 +109,8 @@ namespace SelbeRia.Collections
                             AVLog.Log(LogSource.EventLogCollector, "Rid---->" + rid + "<-----", true);
                             JObject configuration = JsonExtensions.GetNestedObject(o, "configuration");
                             // A configuration is accepted only when its "id" member is a JSON
-                            // array. Anything else falls through to a plain Exception. That
-                            // exception is not an EventLogNotFoundException, so it is caught by
-                            // the outer handler and the remaining collections in the list are not
-                            // run.
+                            // array. Anything else falls through to a plain Exception, which the
+                            // per-item handler logs before the remaining collections run.
                             if (configuration != null && configuration["id"] != null && configuration["id"].Type == JTokenType.Array)
                             {
                                 //We have our configuration
@@ -211,6 +209,11 @@ namespace SelbeRia.Collections
                         AVLog.Log(LogSource.EventLogCollector, "EventLog selector failed", false);
                         AVLog.Log(LogSource.EventLogCollector, exnf.Message ?? "", false);
                         AVLog.Log(LogSource.EventLogCollector, exnf.StackTrace ?? "", false);
+                    }
+                    catch (Exception exi)
+                    {
+                        AVLog.Log(LogSource.EventLogCollector, exi.Message ?? "", false);
+                        AVLog.Log(LogSource.EventLogCollector, exi.StackTrace ?? "", false);
                     }
                 }
 
@@ -360,7 +363,7 @@ namespace SelbeRia.Collections
                 else
                 {
                     res = 1;
-                    AVLog.Log(LogSource.EventLogCollector, $"Successfully sent {records.Count - 1} events", false);
+                    AVLog.Log(LogSource.EventLogCollector, $"Successfully sent {records.Count} events", false);
                 }
 
                 res1 = null;
@@ -413,7 +416,7 @@ namespace SelbeRia.Collections
                         JToken qq = s["LL"];
                         if (qq != null)
                         {
-                            val = "0,0,*[System[(EventRecordID > " + DateTimeExt.ToJSONTime(((DateTime)qq).ToUniversalTime()) + ")]]";
+                            val = "*[System[TimeCreated[@SystemTime>'" + DateTimeExt.ToJSONTime(((DateTime)qq).ToUniversalTime()) + "']]]";
                         }
                         else
                         {
@@ -552,11 +555,12 @@ namespace SelbeRia.Collections
                             tmp += ")";
                         }
                         // Just add the value
-                        else
+                        else if (kv.Key != "LastKnown")
                         {
-                            // Scalars end up as "key==value", because "key=" was already appended
-                            // above. String values are written without quotes.
-                            tmp = tmp + "=" + kv.Value;
+                            // "key=" was already appended above. The value is written as JSON, so
+                            // strings keep their double quotes, as array items do; LastKnown has
+                            // already been given LL.
+                            tmp += kv.Value.ToString(Newtonsoft.Json.Formatting.None);
                         }
 
                         // Extra Newlines for readability

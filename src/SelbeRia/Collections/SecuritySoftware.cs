@@ -220,7 +220,7 @@ namespace SelbeRia.Collections
                                         if (itemResult != null)
                                         {
                                             // 构建API请求包
-                                            itemResult["DeviceId"] = Environment.MachineName;
+                                            itemResult["DeviceId"] = deviceId;
                                             JObject uploadPacket = new JObject();
                                             uploadPacket.Add("Operation", "SubmitSecuritySoftwareReport");
                                             uploadPacket.Add("Data", itemResult);

@@ -419,8 +419,8 @@ namespace SelbeRia.Collections
         }
         /// <summary>
         /// Loads the wanted settings from the provider, loads the last applied ones from the
-        /// settings file, and sets _settingsChanged when they differ. Failures are logged and leave
-        /// the fields as they were.
+        /// settings file, and sets _settingsChanged to whether they differ. Failures are logged and
+        /// leave the fields as they were.
         /// </summary>
         private void InitializeCollectorSettings()
         {
@@ -461,10 +461,7 @@ namespace SelbeRia.Collections
                     settingsFileContentsHashValue = _installedExecutableName.GetHashCode() ^ _installedDirectory.GetHashCode() ^ _installedServiceName.GetHashCode() ^ _installedServiceOption.GetHashCode();
                 }
 
-                if (settingsFileContentsHashValue != hashOfServiceConfigArgs)
-                {
-                    _settingsChanged = true;
-                }
+                _settingsChanged = settingsFileContentsHashValue != hashOfServiceConfigArgs;
 
                 // Both paths depend on _installDirectory. If initialization fails before this
                 // point, they stay null.
@@ -525,9 +522,12 @@ namespace SelbeRia.Collections
                         ManagementObject mo = mos.Get().Cast<ManagementObject>().FirstOrDefault();
                         if (mo != null)
                         {
-                            // This is the raw Win32_Service PathName, which can include quotes and
-                            // command-line arguments after the executable.
-                            result = mo[Constants.PathName].ToString();
+                            // The raw Win32_Service PathName can include quotes and command-line
+                            // arguments after the executable; only the executable's path is kept.
+                            result = mo[Constants.PathName].ToString().Replace("\"", "").Trim();
+                            int extensionIndex = result.IndexOf(Constants.ExeExtension, StringComparison.OrdinalIgnoreCase);
+                            if (extensionIndex >= 0)
+                                result = result.Substring(0, extensionIndex + Constants.ExeExtension.Length);
                         }
                     }
                 }
@@ -960,11 +960,11 @@ namespace SelbeRia.Collections
                         UseShellExecute = false
                     });
                     process.WaitForExit();
+                    process.Dispose();
                     File.Delete(installedBinary);
                     // Deleting the data folder takes the settings file with it. It must stay after
                     // the uninstall, so a failed uninstall throws before the record is lost.
                     Directory.Delete(dataDirectory, true);
-                    process.Dispose();
                 }
             }
             catch (Exception e)

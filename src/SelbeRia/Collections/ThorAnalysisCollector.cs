@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using TextUtils;
 
@@ -131,7 +132,7 @@ namespace SelbeRia.Collections
                             string version = responseData["payload"]?["dordetoThorVersion"]?.ToString();
                             string localDebug = SettingsProvider.GetInstance().GetSetting(SettingsValueConstants.VersionDordetoThor);
                             string folder = version == "oldVersion" ? SettingsValueConstants.OldThorFolder : SettingsValueConstants.LatestThorFolder;
-                            string dordetoThorFolder = version == "oldVersion" ? SettingsValueConstants.LatestThorFolder : SettingsValueConstants.OldThorFolder;
+                            string dordetoThorFolder = version == "oldVersion" ? SettingsValueConstants.OldThorFolder : SettingsValueConstants.LatestThorFolder;
                             string downloadUrl = version == "oldVersion" ? SettingsValueConstants.UrlZipOldVersion : SettingsValueConstants.UrlZipLatestVersion;
                             string hash = GetVersionZip(baseUrl, folder);
                             if (TextHelper.IsNullOrBlank(hash) && !TextHelper.IsNullOrBlank(localDebug))
@@ -336,7 +337,7 @@ namespace SelbeRia.Collections
 
                     if (scheduleActive.Equals("Daily"))
                     {
-                        isActive = DateTime.Now > lastexecutiondate.AddDays(30);
+                        isActive = DateTime.Now > lastexecutiondate.AddDays(1);
                     }
                     else if (scheduleActive.Equals("Weekly"))
                     {
@@ -364,7 +365,7 @@ namespace SelbeRia.Collections
                     {
                         try
                         {
-                            string[] hours = domainBehaviour.Split('-');
+                            string[] hours = Regex.Split(domainBehaviour, @"(?<=\.\d{3})-");
 
                             if (hours.Length == 2)
                             {
@@ -653,7 +654,7 @@ namespace SelbeRia.Collections
                 else
                 {
                     string original = File.ReadAllText(localFile);
-                    JObject payload = null;
+                    JObject payload = new JObject();
                     if (!TextHelper.IsNullOrBlank(original))
                     {
                         try

@@ -17,7 +17,8 @@ namespace SelbeRia.Helpers
     public static class SigCheckHelper
     {
         /// <summary>
-        /// Only these output columns are kept. "Date" is also set locally when the result is built.
+        /// Only these output columns are kept. "Date" is also set locally when the result is built,
+        /// and the tool's own "Date" column replaces it.
         /// </summary>
         static string[] PROPS_FILTER = new string[] { "Verified", "Publisher", "Product", "Description", "File version", "SHA256", "SHA1", "MD5", "Date", "Company" };
         static string SIGCHECK_CMD = Path.Combine(GlobalSettings.DIR_3RDPARTY, "sigcheck64.exe");
@@ -91,7 +92,7 @@ namespace SelbeRia.Helpers
                 AVLog.Log(LogSource.SigCheck, "invokeSigCheck" + ", get signature info for " + path + "...", true);
                 ProcessStartInfo start = new ProcessStartInfo(SIGCHECK_CMD);
 
-                string argument = "-nobanner \"" + path + "\"";
+                string argument = "-nobanner -h -ct \"" + path + "\"";
 
                 start.Arguments = argument ?? "";
 
@@ -101,17 +102,17 @@ namespace SelbeRia.Helpers
 
                 Process process = Process.Start(start);
 
-                // Reading stdout to the end before waiting avoids a deadlock on a full pipe. The
-                // 5-second wait only starts after output closes.
+                // A tool that has not exited after 5 seconds is stopped, which ends its output;
+                // the two lines it prints for one file fit in the pipe while it runs.
+                if (!process.WaitForExit(5000))
+                    process.Kill();
+
                 while (!process.StandardOutput.EndOfStream)
                 {
                     string line = process.StandardOutput.ReadLine();
                     output.Add(line);
                     Console.WriteLine(line);
                 }
-
-                if (!process.WaitForExit(5000))
-                    process.Kill();
 
                 process.Dispose();
                 process = null;
@@ -143,8 +144,7 @@ namespace SelbeRia.Helpers
 
                 List<string> output = invokeSigCheck(path);
 
-                // Creating this first with "Date" means a "Date" column in the output would raise
-                // a duplicate-key error, so the whole result becomes null.
+                // Created first with the local "Date"; a "Date" column in the output replaces it.
                 locallog = new JObject { { "Date", DateTime.Now } };
                 string[] arrayHeaders = output[0].Split('\t');
                 string[] arrayData = output[1].Split('\t');
@@ -154,7 +154,7 @@ namespace SelbeRia.Helpers
                     if (PROPS_FILTER.Contains(arrayHeaders[i]))
                     {
                         // Strips every double quote, not just the enclosing ones.
-                        locallog.Add(arrayHeaders[i], arrayData[i].Replace("\"", ""));
+                        locallog[arrayHeaders[i]] = arrayData[i].Replace("\"", "");
                     }
                 }
 

@@ -28,14 +28,18 @@ namespace SelbeRia.Helpers
                 List<string> a = va.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
                 List<string> b = vb.Split(".".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
 
-                // Missing trailing parts of vb count as 0, so "1.2.1" against "1.2" compares 1
-                // with 0 and returns 1.
+                // Missing trailing parts of either count as 0, so "1.2.1" against "1.2" compares 1
+                // with 0 and returns 1, and "1.2" against "1.2.1" returns -1.
                 while (b.Count < a.Count)
                 {
                     b.Add("0");
                 }
 
-                // The loop runs only over va's parts, so any extra parts in vb are never compared.
+                while (a.Count < b.Count)
+                {
+                    a.Add("0");
+                }
+
                 for (int i = 0; i < a.Count; i++)
                 {
                     int checkA;
