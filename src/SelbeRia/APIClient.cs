@@ -129,5 +129,29 @@ namespace SelbeRia
                 return client.DownloadData(url);
             }
         }
+
+        /// <summary>
+        /// Retrieve a collector's configuration from the APIRoot web service by its command; null
+        /// when there is none
+        /// </summary>
+        public static JArray GetConfiguration(string command, string guid)
+        {
+            ApiResult res = new APIClient(SettingsProvider.GetInstance().GetSetting("APIRoot")).Call(new JObject()
+            {
+                { "Command", command },
+                { "GUID", guid },
+                { "deviceName", Environment.MachineName }
+            });
+
+            try
+            {
+                // A failed call, an empty reply or a reply that is not a JSON array all count as none.
+                return res.Success && !string.IsNullOrWhiteSpace(res.Result) ? JArray.Parse(res.Result) : null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
     }
 }

@@ -44,7 +44,7 @@ namespace SelbeRia.Autoruns
                     return;
                 }
 
-                JArray policies = GetAutorunsConfig(guid);
+                JArray policies = APIClient.GetConfiguration("GetAutorunsConfig", guid);
 
                 if (policies == null || policies.Count == 0)
                 {
@@ -99,29 +99,6 @@ namespace SelbeRia.Autoruns
                 AVLog.Log(LogSource.AutorunsCollector, ex.StackTrace ?? "", false);
             }
             AVLog.Log(LogSource.AutorunsCollector, "Finished autoruns collection", false);
-        }
-
-        /// <summary>
-        /// Retrieve the autoruns policies from the web service; null when there are none
-        /// </summary>
-        private JArray GetAutorunsConfig(string guid)
-        {
-            ApiResult res = new APIClient(SettingsProvider.GetInstance().GetSetting("APIRoot")).Call(new JObject()
-            {
-                { "Command", "GetAutorunsConfig" },
-                { "GUID", guid },
-                { "deviceName", Environment.MachineName }
-            });
-
-            try
-            {
-                // A failed call, an empty reply or a reply that is not a JSON array all count as none.
-                return res.Success && !string.IsNullOrWhiteSpace(res.Result) ? JArray.Parse(res.Result) : null;
-            }
-            catch
-            {
-                return null;
-            }
         }
     }
 }

@@ -45,7 +45,7 @@ namespace SelbeRia.Collections
                     return;
                 }
 
-                JArray policies = GetGenericArtifactsConfig(guid);
+                JArray policies = APIClient.GetConfiguration("GetGenericArtifactsConfig", guid);
 
                 if (policies == null || policies.Count == 0)
                 {
@@ -134,29 +134,6 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.GenericArtifactsCollector, ex.StackTrace ?? "", false);
             }
             AVLog.Log(LogSource.GenericArtifactsCollector, "Finished generic artifacts collection", false);
-        }
-
-        /// <summary>
-        /// Retrieve the generic artifacts policies from the web service; null when there are none
-        /// </summary>
-        private JArray GetGenericArtifactsConfig(string guid)
-        {
-            ApiResult res = new APIClient(SettingsProvider.GetInstance().GetSetting("APIRoot")).Call(new JObject()
-            {
-                { "Command", "GetGenericArtifactsConfig" },
-                { "GUID", guid },
-                { "deviceName", Environment.MachineName }
-            });
-
-            try
-            {
-                // A failed call, an empty reply or a reply that is not a JSON array all count as none.
-                return res.Success && !string.IsNullOrWhiteSpace(res.Result) ? JArray.Parse(res.Result) : null;
-            }
-            catch
-            {
-                return null;
-            }
         }
     }
 }

@@ -42,7 +42,7 @@ namespace SelbeRia.Collections
                     return;
                 }
 
-                JArray policies = GetNetworkAdapterConfig(guid);
+                JArray policies = APIClient.GetConfiguration("GetNetworkAdapterConfig", guid);
 
                 if (policies == null || policies.Count == 0)
                 {
@@ -102,29 +102,6 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.NetworkAdapterTrackingCollector, ex.StackTrace ?? "", false);
             }
             AVLog.Log(LogSource.NetworkAdapterTrackingCollector, "Finished network adapter collection", false);
-        }
-
-        /// <summary>
-        /// Retrieve the network adapter policies from the web service; null when there are none
-        /// </summary>
-        private JArray GetNetworkAdapterConfig(string guid)
-        {
-            ApiResult res = new APIClient(SettingsProvider.GetInstance().GetSetting("APIRoot")).Call(new JObject()
-            {
-                { "Command", "GetNetworkAdapterConfig" },
-                { "GUID", guid },
-                { "deviceName", Environment.MachineName }
-            });
-
-            try
-            {
-                // A failed call, an empty reply or a reply that is not a JSON array all count as none.
-                return res.Success && !string.IsNullOrWhiteSpace(res.Result) ? JArray.Parse(res.Result) : null;
-            }
-            catch
-            {
-                return null;
-            }
         }
     }
 }

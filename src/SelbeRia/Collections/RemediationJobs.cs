@@ -42,7 +42,7 @@ namespace SelbeRia.Collections
                     return;
                 }
 
-                JArray jobs = GetRemediationJobs(guid);
+                JArray jobs = APIClient.GetConfiguration("GetRemediationJobs", guid);
 
                 if (jobs == null || jobs.Count == 0)
                 {
@@ -109,29 +109,6 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.RemediationJobs, ex.StackTrace ?? "", false);
             }
             AVLog.Log(LogSource.RemediationJobs, "Finished remediation jobs", false);
-        }
-
-        /// <summary>
-        /// Retrieve the remediation jobs from the web service; null when there are none
-        /// </summary>
-        private JArray GetRemediationJobs(string guid)
-        {
-            ApiResult res = new APIClient(SettingsProvider.GetInstance().GetSetting("APIRoot")).Call(new JObject()
-            {
-                { "Command", "GetRemediationJobs" },
-                { "GUID", guid },
-                { "deviceName", Environment.MachineName }
-            });
-
-            try
-            {
-                // A failed call, an empty reply or a reply that is not a JSON array all count as none.
-                return res.Success && !string.IsNullOrWhiteSpace(res.Result) ? JArray.Parse(res.Result) : null;
-            }
-            catch
-            {
-                return null;
-            }
         }
     }
 }

@@ -42,7 +42,7 @@ namespace SelbeRia.Collections
                     return;
                 }
 
-                JArray configuration = GetSecurityControlConfig(guid);
+                JArray configuration = APIClient.GetConfiguration("GetSecurityControlConfig", guid);
 
                 if (configuration == null || configuration.Count == 0)
                 {
@@ -105,29 +105,6 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.SecurityControlCollector, ex.StackTrace ?? "", false);
             }
             AVLog.Log(LogSource.SecurityControlCollector, "Finished security control collection", false);
-        }
-
-        /// <summary>
-        /// Retrieve the security controls from the web service; null when there are none
-        /// </summary>
-        private JArray GetSecurityControlConfig(string guid)
-        {
-            ApiResult res = new APIClient(SettingsProvider.GetInstance().GetSetting("APIRoot")).Call(new JObject()
-            {
-                { "Command", "GetSecurityControlConfig" },
-                { "GUID", guid },
-                { "deviceName", Environment.MachineName }
-            });
-
-            try
-            {
-                // A failed call, an empty reply or a reply that is not a JSON array all count as none.
-                return res.Success && !string.IsNullOrWhiteSpace(res.Result) ? JArray.Parse(res.Result) : null;
-            }
-            catch
-            {
-                return null;
-            }
         }
 
         /// <summary>
