@@ -408,8 +408,8 @@ namespace SelbeRia
 
                 if (sysmonLogCurrentValue >= _sysmonLogCollectInterval)
                 {
-                    var s = new Collections.SysmonLogCollector();
-                    s.Collect();
+                    var sysmonCollector = new Collections.SysmonLogCollector();
+                    sysmonCollector.Collect();
 
                     Logging.Logger.Log(nameof(RunInteractively), $@"Run sysmon collection", true);
                     if (!int.TryParse(SettingsProvider.GetInstance().GetSetting("sysmon_log_collect_interval") ?? "10", out _sysmonLogCollectInterval))
@@ -423,8 +423,8 @@ namespace SelbeRia
 
                 if (eventLogCurrentValue >= _eventLogCollectInterval)
                 {
-                    var e = new Collections.EventLogCollector();
-                    e.Collect();
+                    var eventLogCollector = new Collections.EventLogCollector();
+                    eventLogCollector.Collect();
 
                     Logging.Logger.Log(nameof(RunInteractively), $@"Starting EventLog Collection", true);
                     if (!int.TryParse(SettingsProvider.GetInstance().GetSetting("event_log_collect_interval") ?? "10", out _eventLogCollectInterval))
@@ -467,8 +467,8 @@ namespace SelbeRia
                 // through the static setters, and remediation below is the exception.
                 if (autorunsCurrentValue >= _autorunsCollectInterval)
                 {
-                    var ara = new AutorunsCollector();
-                    ara.Collect();
+                    var autorunsCollector = new AutorunsCollector();
+                    autorunsCollector.Collect();
                     autorunsCurrentValue = 0;
                 }
 
@@ -482,15 +482,15 @@ namespace SelbeRia
 
                 if (securitySoftwareCurrentValue >= _securitySoftwareCollectInterval)
                 {
-                    var ss = new SecuritySoftware();
-                    ss.Collect();
+                    var securitySoftware = new SecuritySoftware();
+                    securitySoftware.Collect();
                     securitySoftwareCurrentValue = 0;
                 }
 
                 if (fileAnalysisCurrentValue >= _fileAnalysisCollectInterval)
                 {
-                    var fac = new FileAnalysisCollector();
-                    fac.Collect();
+                    var fileAnalysisCollector = new FileAnalysisCollector();
+                    fileAnalysisCollector.Collect();
                     fileAnalysisCurrentValue = 0;
                 }
 

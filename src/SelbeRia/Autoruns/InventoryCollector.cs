@@ -290,13 +290,13 @@ namespace SelbeRia.Autoruns
                     "data collector path=" + exePath,
                     true);
 
-                foreach (var condition in this
+                foreach (var inventory in this
                              ._inventories)
                 {
                     AVLog.Log(
                         LogSource.InventoryCollector,
                         "start policy type=" +
-                        condition.Type,
+                        inventory.Type,
                         true);
 
                     AVLog.Log(
@@ -326,12 +326,12 @@ namespace SelbeRia.Autoruns
                     parameters
                             .Add(
                                 "policy_module",
-                                condition
+                                inventory
                                     .PolicyModule);
                     parameters
                             .Add(
                                 "policy_event",
-                                condition
+                                inventory
                                     .PolicyEvent);
 
                     JArray policies =
@@ -374,7 +374,7 @@ namespace SelbeRia.Autoruns
                         AVLog.Log(
                             LogSource.InventoryCollector,
                             "no inventory policy: type=" +
-                            condition.Type,
+                            inventory.Type,
                             false);
                         continue;
                     }
@@ -397,13 +397,13 @@ namespace SelbeRia.Autoruns
                             // Array entries that are not JSON objects are skipped silently.
                             if (token is
                                 JObject
-                                obj)
+                                policy)
                             {
                                 // update inventory interval
                                 var intervalNoObj =
                                     JsonExtensions
                                         .GetNestedObject(
-                                            obj,
+                                            policy,
                                             "policy");
                                 // A missing "policy" object or "inventoryInterval" property passes
                                 // null to the scheduler. Each policy sets the interval in turn, so
@@ -421,27 +421,27 @@ namespace SelbeRia.Autoruns
 
                                 // remove tmp files
                                 if (File.Exists(
-                                        condition
+                                        inventory
                                             .SettingsPath))
                                     File.Delete(
-                                        condition
+                                        inventory
                                             .SettingsPath);
 
                                 // Deleting the previous results first means that, if the collector
                                 // writes nothing this time, the File.Exists check below fails and
                                 // no stale results are uploaded.
                                 if (File.Exists(
-                                        condition
+                                        inventory
                                             .ResultsPath))
                                     File.Delete(
-                                        condition
+                                        inventory
                                             .ResultsPath);
 
                                 if (File.Exists(
-                                        condition
+                                        inventory
                                             .LogsPath))
                                     File.Delete(
-                                        condition
+                                        inventory
                                             .LogsPath);
 
                                 // create settings
@@ -453,12 +453,12 @@ namespace SelbeRia.Autoruns
                                 settings
                                         .Add(
                                             "type",
-                                            condition
+                                            inventory
                                                 .Type);
                                 settings
                                         .Add(
                                             "results_path",
-                                            condition
+                                            inventory
                                                 .ResultsPath);
                                 settings
                                         .Add(
@@ -471,27 +471,27 @@ namespace SelbeRia.Autoruns
                                 settings
                                         .Add(
                                             "logs_path",
-                                            condition
+                                            inventory
                                                 .LogsPath);
 
                                 AVLog.Log(
                                     LogSource.InventoryCollector,
                                     "settings(1): " +
-                                    condition
+                                    inventory
                                         .SettingsPath,
                                     true);
 
                                 AVLog.Log(
                                     LogSource.InventoryCollector,
                                     "settings(2): " +
-                                    condition
+                                    inventory
                                         .ResultsPath,
                                     true);
 
                                 // The settings file must exist before the collector starts,
                                 // because its path is the only argument.
                                 File.WriteAllText(
-                                    condition
+                                    inventory
                                         .SettingsPath,
                                     settings
                                         .ToString(
@@ -519,7 +519,7 @@ namespace SelbeRia.Autoruns
                                 // the collector as a single argument.
                                 pi.Arguments =
                                     "\"" +
-                                    condition.SettingsPath +
+                                    inventory.SettingsPath +
                                     "\"";
                                 // CreateNoWindow only takes effect when the shell is not used to
                                 // start the process.
@@ -531,7 +531,7 @@ namespace SelbeRia.Autoruns
                                 FileAccessHelper
                                     .AddExecutableOperation(
                                         exePath,
-                                        condition
+                                        inventory
                                             .SettingsPath);
 
                                 var process =
@@ -548,19 +548,19 @@ namespace SelbeRia.Autoruns
                                 AVLog.Log(
                                     LogSource.InventoryCollector,
                                     "process finished " +
-                                    condition.Type +
+                                    inventory.Type +
                                     ", value is",
                                     true);
 
                                 // A missing results file means nothing is uploaded for this
                                 // policy, and nothing is logged either.
                                 if (File.Exists(
-                                        condition
+                                        inventory
                                             .ResultsPath))
                                 {
-                                    var buff =
+                                    var resultsJson =
                                         File.ReadAllText(
-                                            condition
+                                            inventory
                                                 .ResultsPath);
 
                                     JObject results =
@@ -573,7 +573,7 @@ namespace SelbeRia.Autoruns
                                         results =
                                             JObject
                                                 .Parse(
-                                                    buff);
+                                                    resultsJson);
                                     }
                                     catch (Exception
                                     )
@@ -642,7 +642,7 @@ namespace SelbeRia.Autoruns
                                             AVLog.Log(
                                                 LogSource.InventoryCollector,
                                                 "collector process finished " +
-                                                condition.Type +
+                                                inventory.Type +
                                                 ", results are sent",
                                                 false);
                                         }
@@ -675,7 +675,7 @@ namespace SelbeRia.Autoruns
                                 settings =
                                     null;
 
-                                obj =
+                                policy =
                                     null;
                             }
                         }

@@ -23,7 +23,7 @@ namespace SelbeRia.Collections
         private Thread _thread;
         private static EventLogCollector _instance;
         string _eventHistoryFile;
-        bool _collectionConfigured = false;
+        bool _debugEnabled = false;
         int _timeZoneOffset = 0;
 
         #endregion
@@ -33,11 +33,11 @@ namespace SelbeRia.Collections
         public EventLogCollector()
         {
             _eventHistoryFile = System.IO.Path.Combine(AppPaths2.AppDataPath(), "eventHistory.json");
-            string configFile = System.IO.Path.Combine(AppPaths2.DebugPath(),"eldbg" );
+            string debugSwitchFile = System.IO.Path.Combine(AppPaths2.DebugPath(),"eldbg" );
             // The debug switch is on only when the file "eldbg" exists and its trimmed text is "y"
             // in any letter case. It gates both the echoing of the helper's error file and the
             // local copy of each upload.
-            _collectionConfigured = File.Exists(configFile) && (File.ReadAllText(configFile).Trim().ToLower() == "y");
+            _debugEnabled = File.Exists(debugSwitchFile) && (File.ReadAllText(debugSwitchFile).Trim().ToLower() == "y");
             Console.WriteLine("Event Log Collection Debug");
         }
 
@@ -158,7 +158,7 @@ namespace SelbeRia.Collections
                                 };
 
                                 // The settings are written as compact single-line JSON.
-                                File.WriteAllText(argFile, args.ToString(Formatting.None, new JsonConverter[0]));
+                                File.WriteAllText(argFile, args.ToString(Formatting.None));
 
                                 AVLog.Log(LogSource.EventLogCollector, "Wrote json args", true);
 
@@ -186,7 +186,7 @@ namespace SelbeRia.Collections
 
                                 // The helper's error output is copied into the log only while the
                                 // debug switch is on.
-                                if (_collectionConfigured && File.Exists(outputerrorFile))
+                                if (_debugEnabled && File.Exists(outputerrorFile))
                                 {
                                     string errorString = File.ReadAllText(outputerrorFile);
                                     AVLog.Log(LogSource.EventLogCollector, "ERROR FILE CONTENTS", true);
@@ -318,7 +318,7 @@ namespace SelbeRia.Collections
                                 { "Id", "EventLog" }
                             };
 
-                if (_collectionConfigured)
+                if (_debugEnabled)
                 {
                     try
                     {
@@ -350,15 +350,15 @@ namespace SelbeRia.Collections
 
                 APIClient client = new APIClient(SettingsProvider.GetInstance().GetSetting("APIRoot"));
 
-                ApiResult res1 = client.Call(cmd_add);
+                ApiResult apiResult = client.Call(cmd_add);
 
                 // The return value is 1 on success and -1 on any failure, including serialization
                 // errors caught below.
-                if (!res1.Success)
+                if (!apiResult.Success)
                 {
                     res = -1;
                     AVLog.Log(LogSource.EventLogCollector, "Failed sending collection events to webservice", false);
-                    AVLog.Log(LogSource.EventLogCollector, "reasons: " + (res1.Result ?? res1.Raw), false);
+                    AVLog.Log(LogSource.EventLogCollector, "reasons: " + (apiResult.Result ?? apiResult.Raw), false);
                 }
                 else
                 {
@@ -366,7 +366,7 @@ namespace SelbeRia.Collections
                     AVLog.Log(LogSource.EventLogCollector, $"Successfully sent {records.Count} events", false);
                 }
 
-                res1 = null;
+                apiResult = null;
                 cmd_add = null;
                 events.Clear();
                 events = null;
@@ -409,14 +409,14 @@ namespace SelbeRia.Collections
                 {
                     // An unknown key gives null and keeps the fallback. A history file that is not
                     // a JSON object throws, is logged, and also keeps the fallback.
-                    JToken s = (JsonConvert.DeserializeObject(File.ReadAllText(_eventHistoryFile)) as JObject)[key];
+                    JToken entry = (JsonConvert.DeserializeObject(File.ReadAllText(_eventHistoryFile)) as JObject)[key];
 
-                    if (s != null)
+                    if (entry != null)
                     {
-                        JToken qq = s["LL"];
-                        if (qq != null)
+                        JToken lastTime = entry["LL"];
+                        if (lastTime != null)
                         {
-                            val = "*[System[TimeCreated[@SystemTime>'" + DateTimeExt.ToJSONTime(((DateTime)qq).ToUniversalTime()) + "']]]";
+                            val = "*[System[TimeCreated[@SystemTime>'" + DateTimeExt.ToJSONTime(((DateTime)lastTime).ToUniversalTime()) + "']]]";
                         }
                         else
                         {
@@ -424,7 +424,7 @@ namespace SelbeRia.Collections
                         }
                     }
 
-                    s = null;
+                    entry = null;
                 }
             }
             catch (Exception ex)
@@ -453,39 +453,39 @@ namespace SelbeRia.Collections
                     // The folder is created first because, on a first run, neither the folder nor
                     // the history file may exist.
                     Directory.CreateDirectory(AppPaths2.AppDataPath());
-                    JObject q = new JObject() { { "LL", val } };
-                    JObject d = new JObject() { { key, q } };
-                    File.WriteAllText(_eventHistoryFile, d.ToString());
-                    q = null;
-                    d = null;
+                    JObject newEntry = new JObject() { { "LL", val } };
+                    JObject history = new JObject() { { key, newEntry } };
+                    File.WriteAllText(_eventHistoryFile, history.ToString());
+                    newEntry = null;
+                    history = null;
                 }
                 else
                 {
-                    JObject p = JsonConvert.DeserializeObject(File.ReadAllText(_eventHistoryFile)) as JObject;
-                    JToken s = p[key];
+                    JObject history = JsonConvert.DeserializeObject(File.ReadAllText(_eventHistoryFile)) as JObject;
+                    JToken entry = history[key];
 
                     // An existing key without an "LL" member is left as it is. The file is still
                     // rewritten.
-                    if (s != null)
+                    if (entry != null)
                     {
-                        JToken qq = s["LL"];
-                        if (qq != null)
+                        JToken lastTime = entry["LL"];
+                        if (lastTime != null)
                         {
-                            qq.Replace(val);
+                            lastTime.Replace(val);
                         }
                     }
                     else
                     {
-                        JObject q = new JObject() { { "LL", val } };
-                        p.Add(key, q);
-                        q = null;
+                        JObject newEntry = new JObject() { { "LL", val } };
+                        history.Add(key, newEntry);
+                        newEntry = null;
                     }
 
                     // The whole history file is rewritten on every call. Other keys are kept
                     // because the parsed object is written back in full.
-                    File.WriteAllText(_eventHistoryFile, p.ToString());
-                    p = null;
-                    s = null;
+                    File.WriteAllText(_eventHistoryFile, history.ToString());
+                    history = null;
+                    entry = null;
                 }
             }
             catch (Exception ex)
@@ -506,8 +506,8 @@ namespace SelbeRia.Collections
         private string BuildXPathQuery(JObject source, string LL = "")
         {
             // Build Details Filter
-            string tmp = "";
-            int cc = 1;
+            string query = "";
+            int entryNumber = 1;
 
             try
             {
@@ -515,19 +515,19 @@ namespace SelbeRia.Collections
                 {
                     if (kv.Key != "$jsonapi")
                     {
-                        if (cc != 1)
+                        if (entryNumber != 1)
                         {
-                            tmp += "&\n";
+                            query += "&\n";
                         }
 
                         if (kv.Value.Type.ToString() != "Object")
                         {
-                            tmp += kv.Key + "=";
+                            query += kv.Key + "=";
                             if (kv.Key == "LastKnown")
                             {
                                 // A null LL leaves nothing after "=". The default empty string
                                 // yields "''".
-                                tmp += LL != null ? "'" + LL + "'" : "";
+                                query += LL != null ? "'" + LL + "'" : "";
                             }
                         }
 
@@ -536,23 +536,23 @@ namespace SelbeRia.Collections
                         {
                             // Nested objects get no key prefix and no trailing newline of their
                             // own. Their entries supply both.
-                            tmp += BuildXPathQuery(kv.Value as JObject);
+                            query += BuildXPathQuery(kv.Value as JObject);
                         }
                         // Process an array (in xml a repeating item needs to be contcatenated together)
                         else if (kv.Value.Type.ToString() == "Array")
                         {
-                            tmp += "(";
+                            query += "(";
                             // The array is split on its compact JSON text. String items keep their
                             // double quotes, and an item that itself contains a comma is split
                             // into separate parts.
                             string[] arr = kv.Value.ToString(Newtonsoft.Json.Formatting.None).Replace("]", "").Replace("[", "").Split(',');
                             for (int i = 0; i < arr.Length; i++)
                             {
-                                tmp = tmp + kv.Key + "=" + arr[i];
-                                if (i < arr.Length - 1) { tmp += ( " or "); }
+                                query = query + kv.Key + "=" + arr[i];
+                                if (i < arr.Length - 1) { query += ( " or "); }
                             }
 
-                            tmp += ")";
+                            query += ")";
                         }
                         // Just add the value
                         else if (kv.Key != "LastKnown")
@@ -560,16 +560,16 @@ namespace SelbeRia.Collections
                             // "key=" was already appended above. The value is written as JSON, so
                             // strings keep their double quotes, as array items do; LastKnown has
                             // already been given LL.
-                            tmp += kv.Value.ToString(Newtonsoft.Json.Formatting.None);
+                            query += kv.Value.ToString(Newtonsoft.Json.Formatting.None);
                         }
 
                         // Extra Newlines for readability
                         if (kv.Value.Type.ToString() != "Object") { 
-                            tmp += "\r\n"; 
+                            query += "\r\n"; 
                         }
 
                         // Iterate String
-                        cc++;
+                        entryNumber++;
 
                     }
                 }
@@ -581,7 +581,7 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.EventLogCollector, ex.StackTrace ?? "", false);
             }
             
-            return tmp;
+            return query;
         }
     }
 }
