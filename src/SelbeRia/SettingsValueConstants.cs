@@ -13,7 +13,7 @@ namespace SelbeRia
         /// <summary>
         /// Setting: a local server to fetch the Thor package from when the main server has none.
         /// </summary>
-        public const string VersionDordetoThor = "ThorLocalServer";
+        public const string ThorLocalServer = "ThorLocalServer";
 
         /// <summary>
         /// Setting: handed on to the scanner as its debug switch.
@@ -26,7 +26,7 @@ namespace SelbeRia
         /// <summary>
         /// The folder inside an unpacked package that holds the scanner's files.
         /// </summary>
-        public const string UrlZipOldVersion = "thor-old";
-        public const string UrlZipLatestVersion = "thor-latest";
+        public const string OldThorScannerFolder = "thor-old";
+        public const string LatestThorScannerFolder = "thor-latest";
     }
 }

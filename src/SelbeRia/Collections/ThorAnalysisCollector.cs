@@ -81,7 +81,7 @@ namespace SelbeRia.Collections
                     {
                         JObject traceItem = traceToken as JObject;
                         if (traceItem != null && traceItem["Success"]?.ToString().Equals("true") == true && 
-                            new[] { "DomainConfigurationTrace", "AgentConfigurationTrace" }.Any(e => e.Equals(traceItem?["ItemType"]?.ToString())))
+                            new[] { "DomainConfigurationTrace", "AgentConfigurationTrace" }.Any(e => e.Equals(traceItem["ItemType"]?.ToString())))
                         {
                             // Actualizar intervalo
                             JObject intervalItem = JsonExtensions.GetNestedObject(traceItem, "Item0");
@@ -130,14 +130,14 @@ namespace SelbeRia.Collections
                                 continue;
                             }
                             string version = responseData["payload"]?["dordetoThorVersion"]?.ToString();
-                            string localDebug = SettingsProvider.GetInstance().GetSetting(SettingsValueConstants.VersionDordetoThor);
+                            string localServerUrl = SettingsProvider.GetInstance().GetSetting(SettingsValueConstants.ThorLocalServer);
                             string folder = version == "oldVersion" ? SettingsValueConstants.OldThorFolder : SettingsValueConstants.LatestThorFolder;
                             string dordetoThorFolder = version == "oldVersion" ? SettingsValueConstants.OldThorFolder : SettingsValueConstants.LatestThorFolder;
-                            string downloadUrl = version == "oldVersion" ? SettingsValueConstants.UrlZipOldVersion : SettingsValueConstants.UrlZipLatestVersion;
+                            string scannerFolder = version == "oldVersion" ? SettingsValueConstants.OldThorScannerFolder : SettingsValueConstants.LatestThorScannerFolder;
                             string hash = GetVersionZip(baseUrl, folder);
-                            if (TextHelper.IsNullOrBlank(hash) && !TextHelper.IsNullOrBlank(localDebug))
+                            if (TextHelper.IsNullOrBlank(hash) && !TextHelper.IsNullOrBlank(localServerUrl))
                             {
-                                hash = GetPackageZip(localDebug, dordetoThorFolder);
+                                hash = GetLocalVersionZip(localServerUrl, dordetoThorFolder);
                             }
                             if (TextHelper.IsNullOrBlank(hash))
                             {
@@ -145,10 +145,10 @@ namespace SelbeRia.Collections
                                 continue;
                             }
 
-                            string PathPublish = Path.Combine(AppPaths2.GetExecutingDirectory(), "publish");
-                            string pathPublishCached = Path.Combine(PathPublish, "PublishCached");
-                            string pathThorCached = Path.Combine(PathPublish, dordetoThorFolder);
-                            if (!Get_HashID_Cached(pathPublishCached, folder, hash))
+                            string pathPublish = Path.Combine(AppPaths2.GetExecutingDirectory(), "publish");
+                            string pathPublishCached = Path.Combine(pathPublish, "PublishCached");
+                            string pathThorCached = Path.Combine(pathPublish, dordetoThorFolder);
+                            if (!IsVersionCached(pathPublishCached, folder, hash))
                             {
                                 //Si no esta cacheado borra la carpeta de ejecución de thor completa
                                 if (Directory.Exists(pathThorCached))
@@ -160,7 +160,7 @@ namespace SelbeRia.Collections
                                 string pathFile = DownloadPackageZip(baseUrl, Path.Combine(AppPaths2.GetExecutingDirectory(), "tmp"), folder, hash);
                                 // Si no existe el fichero, esta vacio o falla la descarga se vuelve a probar con el local
                                 if (TextHelper.IsNullOrBlank(pathFile))
-                                    pathFile = DownloadLocalPackageZip(localDebug, Path.Combine(AppPaths2.GetExecutingDirectory(), "tmp"), dordetoThorFolder, hash);
+                                    pathFile = DownloadLocalPackageZip(localServerUrl, Path.Combine(AppPaths2.GetExecutingDirectory(), "tmp"), dordetoThorFolder, hash);
 
                                 if (TextHelper.IsNullOrBlank(pathFile))
                                 {
@@ -168,8 +168,7 @@ namespace SelbeRia.Collections
                                     continue;
                                 }
                                 // Caso de descarga correcta
-                                DirectoryInfo DirectoryInfo = new DirectoryInfo(pathThorCached);
-                                DirectoryInfo.Create();
+                                new DirectoryInfo(pathThorCached).Create();
 
                                 ZipFile.ExtractToDirectory(pathFile, pathThorCached);
                                 AVLog.Log(LogSource.ThorAnalysisCollector, "Descarga realizada y extraida en la ruta : " + pathThorCached + "]", false);
@@ -181,9 +180,7 @@ namespace SelbeRia.Collections
                             try
                             {
                                 //Limpia todos los ficheros de intercambio de configuración y postconfiguración
-                                DirectoryInfo download = new DirectoryInfo(pathThorCached);
-
-                                foreach (FileInfo file in download.GetFiles("Post-Configuration*").ToList())
+                                foreach (FileInfo file in new DirectoryInfo(pathThorCached).GetFiles("Post-Configuration*").ToList())
                                 {
                                     file.Delete();
                                 }
@@ -217,7 +214,7 @@ namespace SelbeRia.Collections
                             string pathExecutable = Path.Combine(AppPaths2.GetThorDirectory(), "ThorScanner.exe");
                             string pathMarker = Path.Combine(AppPaths2.GetThorDirectory(), "dordetoConfig.xml");
                             string oldMarker = Path.Combine(AppPaths2.GetThorDirectory(), "callConfig");
-                            string cmdResult = Path.Combine(AppPaths2.GetThorDirectory(), "callResult");
+                            string pathResult = Path.Combine(AppPaths2.GetThorDirectory(), "callResult");
                             AVLog.Log(LogSource.ThorAnalysisCollector, "CMD EXECUTABLE:" + pathExecutable, true);
                             AVLog.Log(LogSource.ThorAnalysisCollector, "PATH EXECUTABLE:" + pathMarker, true);
 
@@ -230,8 +227,8 @@ namespace SelbeRia.Collections
                             if (File.Exists(oldMarker))
                                 File.Delete(oldMarker);
 
-                            if (File.Exists(cmdResult))
-                                File.Delete(cmdResult);
+                            if (File.Exists(pathResult))
+                                File.Delete(pathResult);
 
                             AVLog.Log(LogSource.ThorAnalysisCollector, "RUTA CONFIG ANTIGUO : " + oldMarker, true);
 
@@ -247,8 +244,8 @@ namespace SelbeRia.Collections
                             JObject payload = new JObject();
                             payload.Add("type", "ThorAnalysis");
                             payload.Add("device_ip", DeviceInfo.GetInstance().GetIPAddress());
-                            payload.Add("ic_ip", Path.Combine(pathThorCached, downloadUrl));
-                            payload.Add("dicom_ip", cmdResult);
+                            payload.Add("ic_ip", Path.Combine(pathThorCached, scannerFolder));
+                            payload.Add("dicom_ip", pathResult);
                             payload.Add("previous_config", oldMarker);
                             payload.Add("debug", SettingsProvider.GetInstance().GetSetting(SettingsValueConstants.ServiceDebugEnabled));
                             payload.Add("ConfigurationJson", config);
@@ -264,22 +261,22 @@ namespace SelbeRia.Collections
 
                             FileAccessHelper.GrantAccess(pathExecutable, pathMarker);
 
-                            Process RunProc = Process.Start(info);
-                            RunProc.WaitForExit();
+                            Process process = Process.Start(info);
+                            process.WaitForExit();
                             AVLog.Log(LogSource.ThorAnalysisCollector, "Finaliza la ejecución de la aplicación", true);
                             
                             if (_isDebugEnabled)
                             {
-                                if (File.Exists(cmdResult))
+                                if (File.Exists(pathResult))
                                 {
-                                    string thorResult = File.ReadAllText(cmdResult);
+                                    string thorResult = File.ReadAllText(pathResult);
                                     AVLog.Log(LogSource.ThorAnalysisCollector, "### Respuesta del proceso ###", true);
                                     AVLog.Log(LogSource.ThorAnalysisCollector, "Horario del Thor: " + thorResult, true);
                                 }
                             }
 
                             // Dispose
-                            RunProc.Dispose();
+                            process.Dispose();
 
                             // Release
                             payload = null;
@@ -333,19 +330,19 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.ThorAnalysisCollector, "La fecha límite es : " + lastExecutionDate + "\"", false);
                 if (!TextHelper.IsNullOrBlank(scheduleActive) && !TextHelper.IsNullOrBlank(lastExecutionDate))
                 {
-                    DateTime lastexecutiondate = DateTime.Parse(lastExecutionDate);
+                    DateTime lastExecutionTime = DateTime.Parse(lastExecutionDate);
 
                     if (scheduleActive.Equals("Daily"))
                     {
-                        isActive = DateTime.Now > lastexecutiondate.AddDays(1);
+                        isActive = DateTime.Now > lastExecutionTime.AddDays(1);
                     }
                     else if (scheduleActive.Equals("Weekly"))
                     {
-                        isActive = DateTime.Now > lastexecutiondate.AddDays(7);
+                        isActive = DateTime.Now > lastExecutionTime.AddDays(7);
                     }
                     else if (scheduleActive.Equals("Test"))
                     {
-                        isActive = DateTime.Now > lastexecutiondate.AddDays(1);
+                        isActive = DateTime.Now > lastExecutionTime.AddDays(1);
                     }
                     else
                     {
@@ -365,12 +362,12 @@ namespace SelbeRia.Collections
                     {
                         try
                         {
-                            string[] hours = Regex.Split(domainBehaviour, @"(?<=\.\d{3})-");
+                            string[] parts = Regex.Split(domainBehaviour, @"(?<=\.\d{3})-");
 
-                            if (hours.Length == 2)
+                            if (parts.Length == 2)
                             {
-                                DateTime start = DateTime.ParseExact(hours[0], "yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
-                                DateTime end = DateTime.ParseExact(hours[1], "yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
+                                DateTime start = DateTime.ParseExact(parts[0], "yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
+                                DateTime end = DateTime.ParseExact(parts[1], "yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
 
                                 isActive = DateTime.Now >= start && DateTime.Now <= end;
                             }
@@ -399,14 +396,14 @@ namespace SelbeRia.Collections
             return isActive;
         }
 
-        private string getLastExecutionTimeFromFile(string serviceId)
+        private string getLastExecutionTimeFromFile(string traceId)
         {
             string executionDate = null;
             try
             {
                 if (File.Exists(_timeFilePath))
                 {
-                    JToken token = (JsonConvert.DeserializeObject(File.ReadAllText(_timeFilePath)) as JObject)[serviceId];
+                    JToken token = (JsonConvert.DeserializeObject(File.ReadAllText(_timeFilePath)) as JObject)[traceId];
                     if (token != null)
                     {
                         JToken dateToken = token["LocalLastExecution"];
@@ -424,7 +421,7 @@ namespace SelbeRia.Collections
             return executionDate;
         }
 
-        private void setTimeFile(string serviceId)
+        private void setTimeFile(string traceId)
         {
             try
             {
@@ -433,22 +430,22 @@ namespace SelbeRia.Collections
                 if (!File.Exists(_timeFilePath))
                 {
                     Directory.CreateDirectory(AppPaths2.GetExecutingDirectory());
-                    JObject data = new JObject()
+                    JObject entry = new JObject()
                     {
                         { "LocalLastExecution", currentTime }
                     };
-                    JObject obj = new JObject()
+                    JObject root = new JObject()
                     {
-                        { serviceId, data }
+                        { traceId, entry }
                     };
-                    File.WriteAllText(_timeFilePath, obj.ToString());
-                    data = null;
-                    obj = null;
+                    File.WriteAllText(_timeFilePath, root.ToString());
+                    entry = null;
+                    root = null;
                 }
                 else
                 {
-                    JObject obj = JsonConvert.DeserializeObject(File.ReadAllText(_timeFilePath)) as JObject;
-                    JToken token = obj[serviceId];
+                    JObject root = JsonConvert.DeserializeObject(File.ReadAllText(_timeFilePath)) as JObject;
+                    JToken token = root[traceId];
                     if (token != null)
                     {
                         JToken dateToken = token["LocalLastExecution"];
@@ -459,15 +456,15 @@ namespace SelbeRia.Collections
                     }
                     else
                     {
-                        JObject data = new JObject()
+                        JObject entry = new JObject()
                         {
                             { "LocalLastExecution", currentTime }
                         };
-                        obj.Add(serviceId, data);
-                        data = null;
+                        root.Add(traceId, entry);
+                        entry = null;
                     }
-                    File.WriteAllText(_timeFilePath, obj.ToString());
-                    obj = null;
+                    File.WriteAllText(_timeFilePath, root.ToString());
+                    root = null;
                     token = null;
                 }
             }
@@ -516,7 +513,7 @@ namespace SelbeRia.Collections
             return hash;
         }
 
-        private string GetPackageZip(string ServerURL, string folder)
+        private string GetLocalVersionZip(string ServerURL, string folder)
         {
             string hash = null;
             try
@@ -537,7 +534,7 @@ namespace SelbeRia.Collections
             return hash;
         }
 
-        private bool Get_HashID_Cached(string pathPublishCached, string folder, string hash)
+        private bool IsVersionCached(string pathPublishCached, string folder, string hash)
         {
             bool verification = false;
             try
