@@ -38,10 +38,10 @@ namespace FileHashing
             string result = null;
             try
             {
-                using (SHA256 sHA256Hash = SHA256.Create())
+                using (SHA256 sha256Hash = SHA256.Create())
                 {
                     byte[] bytes = File.ReadAllBytes(fileName);
-                    result = Crypto.BytesToHexString(sHA256Hash.ComputeHash(bytes)).ToUpper();
+                    result = Crypto.BytesToHexString(sha256Hash.ComputeHash(bytes)).ToUpper();
                 }
             }
             catch
@@ -60,10 +60,10 @@ namespace FileHashing
             string result = null;
             try
             {
-                using (SHA1 sHA1Hash = SHA1.Create())
+                using (SHA1 sha1Hash = SHA1.Create())
                 {
                     byte[] bytes = File.ReadAllBytes(fileName);
-                    result = Crypto.BytesToHexString(sHA1Hash.ComputeHash(bytes)).ToUpper();
+                    result = Crypto.BytesToHexString(sha1Hash.ComputeHash(bytes)).ToUpper();
                 }
             }
             catch

@@ -53,11 +53,11 @@ namespace Json
             // null token.
             if (value == null)
             {
-                foreach (var i in jObject.Properties())
+                foreach (var property in jObject.Properties())
                 {
-                    if (i.Value is JObject)
+                    if (property.Value is JObject)
                     {
-                        value = findPropertyRecursively((JObject)i.Value, propertyName);
+                        value = findPropertyRecursively((JObject)property.Value, propertyName);
                         if (value != null)
                             break;
                     }
@@ -86,11 +86,11 @@ namespace Json
             {
                 if (value == null)
                 {
-                    foreach (var i in jObject.Properties())
+                    foreach (var property in jObject.Properties())
                     {
-                        if (i.Value is JObject)
+                        if (property.Value is JObject)
                         {
-                            value = findPropertyObjectRecursively((JObject)i.Value, propertyName);
+                            value = findPropertyObjectRecursively((JObject)property.Value, propertyName);
                             if (value != null)
                                 break;
                         }

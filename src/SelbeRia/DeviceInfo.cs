@@ -95,19 +95,19 @@ namespace SelbeRia
                 // Read tags from the file
                 string filePath = Path.Combine(AppPaths.AppPaths2.GetInstallFolder(), "tags.txt");
 
-                string strCacheVal = null;
+                string tagsText = null;
 
                 try
                 {
                     // A missing or unreadable file is swallowed here and treated like an empty
                     // file.
-                    strCacheVal = File.ReadAllText(filePath);
+                    tagsText = File.ReadAllText(filePath);
                 }
                 catch { }
 
-                if (!string.IsNullOrWhiteSpace(strCacheVal))
+                if (!string.IsNullOrWhiteSpace(tagsText))
                 {
-                    strVal = strCacheVal.Trim().ToLower();
+                    strVal = tagsText.Trim().ToLower();
                 }
                 else
                 {

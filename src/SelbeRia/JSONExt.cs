@@ -110,7 +110,7 @@ namespace SelbeRia
 			{
                 // A JSON null value still passes the check and yields an empty string rather than
                 // null.
-                result = (string)jp.Value.ToString();
+                result = jp.Value.ToString();
             }
 			return result;
 		}

@@ -15,7 +15,7 @@ namespace SelbeRia
 	/// </summary>
 	public class SelbeRia : ServiceBase
 	{
-		private Scheduler s;
+		private Scheduler scheduler;
 		private AutoResetEvent waiter;
 		private static SelbeRia _instance;
 		
@@ -39,8 +39,8 @@ namespace SelbeRia
 
 			try
 			{
-				this.s = new Scheduler(this.waiter, false);
-				this.s.Start();
+				this.scheduler = new Scheduler(this.waiter, false);
+				this.scheduler.Start();
 			}
 			catch (Exception ex)
 			{
@@ -55,9 +55,9 @@ namespace SelbeRia
 			base.OnStop();
 			try
 			{
-				if (this.s != null)
+				if (this.scheduler != null)
 				{
-					this.s.Stop();
+					this.scheduler.Stop();
 				}
 			}
 			catch (Exception ex)
@@ -73,17 +73,17 @@ namespace SelbeRia
 			
 			// Pausing stops the scheduler but keeps the reference; OnContinue replaces it with a
 			// fresh one.
-			if (this.s != null)
+			if (this.scheduler != null)
 			{
-				this.s.Stop();
+				this.scheduler.Stop();
 			}
 		}
 		protected override void OnContinue()
 		{
 			base.OnContinue();
 			// Not wrapped in try/catch, so a failure here propagates out of OnContinue.
-			this.s = new Scheduler(this.waiter, false);
-			this.s.Start();
+			this.scheduler = new Scheduler(this.waiter, false);
+			this.scheduler.Start();
 		}
 	}
 }

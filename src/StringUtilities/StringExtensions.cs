@@ -13,7 +13,7 @@ namespace StringUtilities
         public static bool MatchesWildcard(
             this string value, string pattern)
         {
-            var p =
+            var regexPattern =
                 @"^" +
                 Regex.Escape(pattern)
                     .Replace(
@@ -23,7 +23,7 @@ namespace StringUtilities
                         @"\*",
                         @"[^\\\\]*") +
                 @"$";
-            return Regex.IsMatch(value, p, RegexOptions.IgnoreCase);
+            return Regex.IsMatch(value, regexPattern, RegexOptions.IgnoreCase);
         }
         /// <summary>
         /// Null or empty input gives an empty array rather than null, so callers need no null

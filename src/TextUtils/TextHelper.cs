@@ -50,8 +50,8 @@ namespace TextUtils
             string result = origin_string.ToLower();
             // Segments split on '%' and on '\'. A value that equals a whole segment is replaced
             // anywhere in the string.
-            List<string> upper_split = lower_string.Split("%".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
-            List<string> lower_split = lower_string.Split("\\".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+            List<string> percent_split = lower_string.Split("%".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+            List<string> backslash_split = lower_string.Split("\\".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
             Dictionary<string, string> envDic = new Dictionary<string, string>();
             List<string> keyList = new List<string>();
             try
@@ -73,7 +73,7 @@ namespace TextUtils
                 {
                     if (result.ToLower().Contains(kvp.Value.ToLower()))
                     {
-                        if (upper_split.FirstOrDefault(x => x == kvp.Value.ToLower()) != null || lower_split.FirstOrDefault(x => x == kvp.Value.ToLower()) != null)
+                        if (percent_split.FirstOrDefault(x => x == kvp.Value.ToLower()) != null || backslash_split.FirstOrDefault(x => x == kvp.Value.ToLower()) != null)
                         {
                             result = result.Replace(kvp.Value.ToLower(), "%" + kvp.Key + "%");
                             result = result.ToLower();

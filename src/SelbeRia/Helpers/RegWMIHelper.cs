@@ -265,10 +265,10 @@ namespace SelbeRia.Helpers
                         using (ManagementBaseObject outParams = registry.InvokeMethod("EnumValues", inParams, null))
                         {
                             // sNames is read before outParams is checked for null.
-                            string[] value = outParams.Properties["sNames"].Value as string[];
-                            if (outParams != null && outParams.Properties["sNames"].IsArray && outParams.Properties["sNames"].Value != null && value != null && value.Length > 0)
+                            string[] valueNames = outParams.Properties["sNames"].Value as string[];
+                            if (outParams != null && outParams.Properties["sNames"].IsArray && outParams.Properties["sNames"].Value != null && valueNames != null && valueNames.Length > 0)
                             {
-                                foreach (var valueName in value)
+                                foreach (var valueName in valueNames)
                                 {
                                     results.Add(valueName);
                                 }

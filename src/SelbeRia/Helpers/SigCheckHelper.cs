@@ -27,7 +27,7 @@ namespace SelbeRia.Helpers
         /// Maps file path to SHA-256 for the process lifetime, so a file changed after its first
         /// lookup keeps its old hash.
         /// </summary>
-        static Dictionary<string, string> SIGCHECK_CACHE_CRC = new Dictionary<string, string>();
+        static Dictionary<string, string> SIGCHECK_CACHE_HASH = new Dictionary<string, string>();
         public static JObject jSigcheckResultCache = loadSigcheckCacheResult(SIGCHECK_CACHE);
 
 
@@ -35,15 +35,15 @@ namespace SelbeRia.Helpers
         /// Returns an empty object when the file is missing or unreadable. Content that parses to
         /// something other than an object yields null, which turns off cache lookups.
         /// </summary>
-        private static JObject loadSigcheckCacheResult(string cache)
+        private static JObject loadSigcheckCacheResult(string cachePath)
         {
-            JObject locallog = new JObject();
+            JObject loadedCache = new JObject();
             try
             {
                 AVLog.Log(LogSource.SigCheck, "loadSigcheckCacheResult" + ", begin to execute", true);
 
-                if (File.Exists(cache))
-                    locallog = Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(cache)) as JObject;
+                if (File.Exists(cachePath))
+                    loadedCache = Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(cachePath)) as JObject;
 
                 AVLog.Log(LogSource.SigCheck, "loadSigcheckCacheResult" + ", execute successfully!", true);
             }
@@ -53,7 +53,7 @@ namespace SelbeRia.Helpers
                 AVLog.Log(LogSource.SigCheck, ex.Message ?? "", false);
                 AVLog.Log(LogSource.SigCheck, ex.StackTrace ?? "", false);
             }
-            return locallog;
+            return loadedCache;
         }
 
         /// <summary>
@@ -92,9 +92,7 @@ namespace SelbeRia.Helpers
                 AVLog.Log(LogSource.SigCheck, "invokeSigCheck" + ", get signature info for " + path + "...", true);
                 ProcessStartInfo start = new ProcessStartInfo(SIGCHECK_CMD);
 
-                string argument = "-nobanner -h -ct \"" + path + "\"";
-
-                start.Arguments = argument ?? "";
+                start.Arguments = "-nobanner -h -ct \"" + path + "\"";
 
                 start.UseShellExecute = false;
                 start.CreateNoWindow = true;
@@ -136,7 +134,7 @@ namespace SelbeRia.Helpers
         /// </summary>
         private static JObject getSigcheckResult(string path)
         {
-            JObject locallog = null;
+            JObject result = null;
 
             try
             {
@@ -145,7 +143,7 @@ namespace SelbeRia.Helpers
                 List<string> output = invokeSigCheck(path);
 
                 // Created first with the local "Date"; a "Date" column in the output replaces it.
-                locallog = new JObject { { "Date", DateTime.Now } };
+                result = new JObject { { "Date", DateTime.Now } };
                 string[] arrayHeaders = output[0].Split('\t');
                 string[] arrayData = output[1].Split('\t');
 
@@ -154,7 +152,7 @@ namespace SelbeRia.Helpers
                     if (PROPS_FILTER.Contains(arrayHeaders[i]))
                     {
                         // Strips every double quote, not just the enclosing ones.
-                        locallog[arrayHeaders[i]] = arrayData[i].Replace("\"", "");
+                        result[arrayHeaders[i]] = arrayData[i].Replace("\"", "");
                     }
                 }
 
@@ -168,10 +166,10 @@ namespace SelbeRia.Helpers
                 AVLog.Log(LogSource.SigCheck, "getSigcheckResult" + ", execute failed!", false);
                 AVLog.Log(LogSource.SigCheck, ex.Message ?? "", false);
                 AVLog.Log(LogSource.SigCheck, ex.StackTrace ?? "", false);
-                locallog = null;
+                result = null;
             }
 
-            return locallog;
+            return result;
         }
 
         /// <summary>
@@ -186,16 +184,16 @@ namespace SelbeRia.Helpers
                 AVLog.Log(LogSource.SigCheck, "GetSigcheckResultFromCache" + ", begin to search Signature Cache for \r\n\"" + filePath + "\"", true);
                 if (jSigcheckResultCache != null)
                 {
-                    string fileCrc;
-                    SIGCHECK_CACHE_CRC.TryGetValue(filePath, out fileCrc);
+                    string fileHash;
+                    SIGCHECK_CACHE_HASH.TryGetValue(filePath, out fileHash);
                     // A null hash, from an unreadable file, is recomputed on every call, and Add
                     // then throws on the duplicate path.
-                    if (string.IsNullOrEmpty(fileCrc))
+                    if (string.IsNullOrEmpty(fileHash))
                     {
-                        fileCrc = FileHasher.ComputeSha256(filePath);
-                        SIGCHECK_CACHE_CRC.Add(filePath, fileCrc);
+                        fileHash = FileHasher.ComputeSha256(filePath);
+                        SIGCHECK_CACHE_HASH.Add(filePath, fileHash);
                     }
-                    JToken jTkn = jSigcheckResultCache[fileCrc];
+                    JToken jTkn = jSigcheckResultCache[fileHash];
                     if (jTkn != null && jTkn is JObject)
                     {
                         result = jTkn as JObject;

@@ -11,9 +11,7 @@ namespace SelbeRia.Helpers
         /// </summary>
         public static bool IsOK(string vOriginal, string vExpected)
         {
-            string vHave = vOriginal;
-            string vNeed = vExpected;
-            return CompareVersions(vHave, vNeed) >= 0;
+            return CompareVersions(vOriginal, vExpected) >= 0;
         }
 
         /// <summary>
