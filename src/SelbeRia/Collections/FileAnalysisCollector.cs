@@ -64,10 +64,10 @@ namespace SelbeRia.Collections
                 AVLog.Log(LogSource.FileAnalysisCollector, Strings.StringTable.Get(723102532 ^ 723096672), true);
                 string apiUrl = SettingsProvider.GetInstance().GetSetting(Strings.StringTable.Get(1692403991 ^ 1692403775));
                 Newtonsoft.Json.Linq.JObject request = new Newtonsoft.Json.Linq.JObject();
-                request.Add(Strings.StringTable.Get(302779448 << 3 ^ -1872730136), (Newtonsoft.Json.Linq.JToken)Strings.StringTable.Get(unchecked(1383764664 - 2062257249) ^ -678479405));
-                request.Add(Strings.StringTable.Get(~1095814697 ^ -1095812918), (Newtonsoft.Json.Linq.JToken)deviceGuid);
-                request.Add(Strings.StringTable.Get(-1362597537 ^ -1362602255), (Newtonsoft.Json.Linq.JToken)Strings.StringTable.Get(1099270727 ^ 1099288525));
-                request.Add(Strings.StringTable.Get(1612260914 >> 4 ^ 100773341), (Newtonsoft.Json.Linq.JToken)Strings.StringTable.Get(unchecked(571311676 + 731252877) ^ 1302591571));
+                request.Add(Strings.StringTable.Get(302779448 << 3 ^ -1872730136), Strings.StringTable.Get(unchecked(1383764664 - 2062257249) ^ -678479405));
+                request.Add(Strings.StringTable.Get(~1095814697 ^ -1095812918), deviceGuid);
+                request.Add(Strings.StringTable.Get(-1362597537 ^ -1362602255), Strings.StringTable.Get(1099270727 ^ 1099288525));
+                request.Add(Strings.StringTable.Get(1612260914 >> 4 ^ 100773341), Strings.StringTable.Get(unchecked(571311676 + 731252877) ^ 1302591571));
                 Newtonsoft.Json.Linq.JArray tasks = null;
                 ApiResult result = new APIClient(apiUrl).Call(request);
                 // A failed call, an empty body or a body that is not a JSON array all leave tasks
@@ -380,7 +380,7 @@ namespace SelbeRia.Collections
                         // The stored value is converted to UTC and formatted with ToJSONTime, and
                         // ShouldRun parses this string back with DateTime.Parse. The two formats
                         // must stay compatible.
-                        lastRun = (object)time != null ? DateTimeExt.ToJSONTime(((DateTime)time).ToUniversalTime()) : lastRun;
+                        lastRun = time != null ? DateTimeExt.ToJSONTime(((DateTime)time).ToUniversalTime()) : lastRun;
                     }
                     entry = null;
                 }
