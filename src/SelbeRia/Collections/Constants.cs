@@ -15,27 +15,27 @@ namespace SelbeRia.Collections
         /// <summary>
         /// Handed on to the export helper as its environment.
         /// </summary>
-        public const string Main = "environment";
+        public const string EnvironmentSettingKey = "environment";
         /// <summary>
         /// The monitor's executable name.
         /// </summary>
-        public const string AgentSettingsKeyV1FilterQuery = "sysmon_executable_name";
-        public const string DefaultQuery = "Sysmon64.exe";
+        public const string ExecutableNameSettingKey = "sysmon_executable_name";
+        public const string DefaultExecutableName = "Sysmon64.exe";
         /// <summary>
         /// The folder the monitor is installed into; environment variables are expanded.
         /// </summary>
-        public const string AgentSettingsKeyV1ServiceName = "sysmon_install_directory";
-        public const string Environment_Var = "%SystemRoot%";
+        public const string InstallDirectorySettingKey = "sysmon_install_directory";
+        public const string DefaultInstallDirectory = "%SystemRoot%";
         /// <summary>
         /// The monitor's service name.
         /// </summary>
-        public const string AgentSettingsKeyV1ConfigFileName = "sysmon_service_name";
-        public const string DefaultConfigFileName = "Sysmon64";
+        public const string ServiceNameSettingKey = "sysmon_service_name";
+        public const string DefaultServiceName = "Sysmon64";
         /// <summary>
         /// The start option the monitor's service is given after install.
         /// </summary>
-        public const string SysmonUploadSettingsKey = "sysmon_service_option";
-        public const string DefaultSysmonPath = "auto";
+        public const string ServiceOptionSettingKey = "sysmon_service_option";
+        public const string DefaultServiceOption = "auto";
 
         #endregion
 
@@ -52,16 +52,16 @@ namespace SelbeRia.Collections
 
         public const string HashDataDirectory = "HashData";
         public const string TextFileExtension = ".txt";
-        public const string SysmonConfigurationXmlFileName = "SysmonSettings.json";
-        public const string ArchievedConfigFilesDirectory = "ArchivedConfigFiles";
+        public const string SysmonSettingsFileName = "SysmonSettings.json";
+        public const string ArchivedConfigFilesDirectory = "ArchivedConfigFiles";
         /// <summary>
         /// The configuration file written into the install folder.
         /// </summary>
-        public const string ActualFileName = "sysmonconfig.xml";
+        public const string ConfigurationFileName = "sysmonconfig.xml";
         /// <summary>
         /// The bundled monitor binary in the Config folder.
         /// </summary>
-        public const string DOTNETdotEXE = "Sysmon64.exe";
+        public const string BundledSysmonExecutableName = "Sysmon64.exe";
         public const string ExportOutputFileName = "sysmon-events.json";
         /// <summary>
         /// A file in the Config folder that, holding this text, copies the export helper's error
@@ -76,11 +76,11 @@ namespace SelbeRia.Collections
         #region Server request and reply
 
         public const string MethodKey = "Method";
-        public const string ProcessingServiceConfigMethodName = "GetSysmonLogFilters";
+        public const string GetSysmonLogFiltersMethodName = "GetSysmonLogFilters";
         public const string DeviceGuidKey = "DeviceGuid";
         public const string ComputerNameKey = "ComputerName";
         public const string OperatingSystemKey = "OperatingSystem";
-        public const string OperatingSystemVersion = "Windows";
+        public const string OperatingSystemName = "Windows";
         public const string ProductVersionKey = "ProductVersion";
         public const string ProductVersion = "1.0";
         public const string LogSourceName = "LogSourceName";
@@ -97,12 +97,12 @@ namespace SelbeRia.Collections
 
         #region Keys of the export helper's option file
 
-        public const string Output = "OutputFormat";
+        public const string OutputFormatKey = "OutputFormat";
         public const string OutputFormatValue = "json";
-        public const string Format = "OutputFile";
-        public const string StEnvatus = "Environment";
-        public const string FilePathAgentSettings = "ErrorLogFile";
-        public const string Var_IsCreateAgentSetting = "CreateErrorLog";
+        public const string OutputFileKey = "OutputFile";
+        public const string EnvironmentKey = "Environment";
+        public const string ErrorLogFileKey = "ErrorLogFile";
+        public const string CreateErrorLogKey = "CreateErrorLog";
 
         #endregion
 
@@ -111,11 +111,11 @@ namespace SelbeRia.Collections
         /// <summary>
         /// Opens a quoted path; also starts a program path.
         /// </summary>
-        public const string Pattern = "\"";
+        public const string OpeningQuote = "\"";
         /// <summary>
         /// Closes a quoted path.
         /// </summary>
-        public const string Otcihs = "\"";
+        public const string ClosingQuote = "\"";
         public const string InstallArgumentsPrefix = "-accepteula -i \"";
         public const string ApplyConfigArgumentsPrefix = "-c \"";
         public const string UninstallArguments = "-u force";
@@ -125,9 +125,9 @@ namespace SelbeRia.Collections
         /// <summary>
         /// The default service name looked for among the installed services.
         /// </summary>
-        public const string Platform = "Sysmon";
+        public const string DefaultSysmonServiceName = "Sysmon";
         public const string SelectPathnameFromWin32ServiceWhere = "SELECT PathName FROM Win32_Service WHERE Name = '";
-        public const string CloseBracketQuote = "'";
+        public const string ClosingSingleQuote = "'";
         public const string PathName = "PathName";
 
         #endregion
@@ -142,7 +142,7 @@ namespace SelbeRia.Collections
         #region Log messages
 
         public const string SysmonLogCollectorThreadStarted = "Sysmon log collection started";
-        public const string SysmonLogCollectorExitingSleep = "Sysmon log collection finished";
+        public const string SysmonLogCollectorThreadFinished = "Sysmon log collection finished";
         public const string SysmonLogCollectionNotEnabled = "Sysmon log collection is not enabled";
         public const string SysmonLogCollectionEnabled = "Sysmon log collection is enabled";
         public const string DeviceGuidSupplied = "Device guid: [";
@@ -151,77 +151,77 @@ namespace SelbeRia.Collections
         public const string JsonResponseNull = "No log sources to collect";
         public const string JsonResponseTotalNoOfRecords = "{0} log source(s) to collect";
         public const string CollectSysmonLog = "Collecting log source ";
-        public const string ThisSysmonHashMold = ", stored hash ";
+        public const string StoredHashLabel = ", stored hash ";
         public const string NotInitialized = "<none>";
-        public const string HasDatanAgentV1UsesExecutablePulledPath = "";
-        public const string CollectingSysmonLogsFromServices = "Exporting the monitor's events";
+        public const string CollectSysmonLogSuffix = "";
+        public const string ExportingSysmonEvents = "Exporting the monitor's events";
         public const string AttemptingToStart = "Starting export helper ";
         public const string ExportingConfigTo = "Export options file: ";
-        public const string GeneratingSourceSysmonLogFileFormattedName = "Export output file: ";
-        public const string GeneratingSourceSysmonConfigFileTo = "Export options written";
-        public const string ConfigurationFile = "Running the export helper";
-        public const string ExportedSysmonLogFilePath = "Export helper finished";
-        public const string LogContents = "EXPORT HELPER ERROR LOG";
-        public const string Contents = "********************";
-        public const string SysmonHashNotFound = "No log source tag for ";
+        public const string ExportOutputFileLabel = "Export output file: ";
+        public const string ExportOptionsWritten = "Export options written";
+        public const string RunningExportHelper = "Running the export helper";
+        public const string ExportHelperFinished = "Export helper finished";
+        public const string ExportHelperErrorLogHeader = "EXPORT HELPER ERROR LOG";
+        public const string ExportHelperErrorLogPrefix = "********************";
+        public const string LogSourceTagNotFound = "No log source tag for ";
         public const string Dot = ".";
         public const string EventLogNotfoundException = "Event log not found";
-        public const string ANExceptionOccurredSysmonConfUpd = "Exception during the sysmon log collection";
-        public const string SendingRequestToPolcirReceiveApi = "Requesting log source filters";
-        public const string ResponseReceivedFromPolicyReceiveApi = "Log source filters received";
-        public const string ExceptionOccurreedWhilePolicyReceiveApiRequest = "Exception requesting log source filters";
+        public const string ExceptionOccurredDuringSysmonLogCollection = "Exception during the sysmon log collection";
+        public const string RequestingLogSourceFilters = "Requesting log source filters";
+        public const string LogSourceFiltersReceived = "Log source filters received";
+        public const string ExceptionOccurredWhileRequestingLogSourceFilters = "Exception requesting log source filters";
         public const string CouldNotReadSysmonSettingsFile = "Could not read the sysmon settings record";
         public const string CouldNotUpdateSysmonSettingsFile = "Could not update the sysmon settings record";
         public const string InitializingCollectorSettings = "Initializing collector settings";
-        public const string PathToUpcoming = "Settings record: ";
-        public const string UpComingConfigactualName = "";
-        public const string SysmonLogCollectoInitializedSuccessfully = "Collector settings initialized";
-        public const string ExceptionOccurredWhileInitializingSysmonFilters = "Exception initializing collector settings";
-        public const string ExtractingSysmonPaths = "Looking for an installed monitor service";
+        public const string SettingsFilePathPrefix = "Settings record: ";
+        public const string SettingsFilePathSuffix = "";
+        public const string CollectorSettingsInitialized = "Collector settings initialized";
+        public const string ExceptionOccurredWhileInitializingCollectorSettings = "Exception initializing collector settings";
+        public const string LookingForSysmonService = "Looking for an installed monitor service";
         public const string PossibleNames = "Possible service names: [";
         public const string Space = " ";
-        public const string Path = "]";
+        public const string PossibleNamesSuffix = "]";
         public const string SysmonServiceWasFound = "Service found: ";
-        public const string OkBaseFolder = "";
-        public const string SysmonServicesArgument = "Service image path: [";
-        public const string BaseFolder = "]";
-        public const string ExceptionOccurrredWhilePaths = "Exception looking for the monitor service";
-        public const string ExceptionOccurreedWhileFetchingAll = "Exception comparing a service name";
-        public const string ExceptionOccurredWhileFetchingAll = "Exception comparing a service name";
-        public const string ExceptionOccuredWhilePurging = "Exception checking whether the service is installed";
-        public const string ExceptionOccurredWhileLookingForSysmon = "Exception checking whether the service is running";
+        public const string SysmonServiceWasFoundSuffix = "";
+        public const string ServiceImagePathPrefix = "Service image path: [";
+        public const string ServiceImagePathSuffix = "]";
+        public const string ExceptionOccurredWhileLookingForSysmonService = "Exception looking for the monitor service";
+        public const string ExceptionOccurredWhileComparingServiceName = "Exception comparing a service name";
+        public const string ExceptionOccurredWhileComparingServiceNameToStart = "Exception comparing a service name";
+        public const string ExceptionOccurredWhileCheckingServiceInstalled = "Exception checking whether the service is installed";
+        public const string ExceptionOccurredWhileCheckingServiceRunning = "Exception checking whether the service is running";
         public const string CouldNotStartSysmonService = "Could not start the monitor service";
         public const string ExceptionOccuredDuringStartingSysmon = "Exception starting the monitor service";
         public const string ExceptionOccurredWhileCopyingSysmonFile = "Exception copying the monitor binary";
-        public const string CollectingFilterConfiguration = "Checking the monitor's state";
-        public const string ServiceInstalled = "Service {0} running: {1}";
-        public const string SysmonNotFoundTrigger = "Not running: {0}";
+        public const string CheckingSysmonState = "Checking the monitor's state";
+        public const string ServiceRunning = "Service {0} running: {1}";
+        public const string SysmonNotRunningTrigger = "Not running: {0}";
         public const string PulledSysmonServiceRunningTrigger = "Recorded service {0} running: {1}";
         public const string PulledSysmonServiceInstalledTrigger = "Recorded service {0} installed: {1}";
-        public const string PurgeSysmonTrigger = "Install: {0}";
-        public const string HashesNotMatchColon = "Reinstall: {0}";
-        public const string ExceptionOccurreedWhilePulling = "Exception checking the monitor's state";
+        public const string InstallSysmonTrigger = "Install: {0}";
+        public const string ReinstallSysmonTrigger = "Reinstall: {0}";
+        public const string ExceptionOccurredWhileCheckingSysmonState = "Exception checking the monitor's state";
         public const string UpdatingSysmon = "Updating the monitor";
-        public const string FileCopiedSysmonConfigTo = "Configuration written to ";
-        public const string CloseSuccessfully = "";
-        public const string FilePathSysmon = "Installed monitor: ";
-        public const string Points = "";
-        public const string CopyingSysmonFileStart = "Applying the configuration";
-        public const string CopyingSysmonFile = "Configuration applied";
+        public const string ConfigurationWrittenTo = "Configuration written to ";
+        public const string ConfigurationWrittenToSuffix = "";
+        public const string InstalledSysmonPrefix = "Installed monitor: ";
+        public const string InstalledSysmonSuffix = "";
+        public const string ApplyingConfiguration = "Applying the configuration";
+        public const string ConfigurationApplied = "Configuration applied";
         public const string CopyingSysmonTo = "Bundled monitor copied to ";
-        public const string Successfully_ = "";
-        public const string ShouldPurgeSysmonFilter = "Installing the monitor";
-        public const string ShouldPurgeSysmonFilterSucceesfull = "Monitor installed";
-        public const string ShouldUpdatedSysmonConfig = "Reinstalling the monitor";
-        public const string ShouldUpdatedSysmonConfigSuccessfulllyFinished = "Monitor reinstalled";
-        public const string SaveSysmonEngineFileTo = "Reapplying the configuration to a stopped monitor";
-        public const string SavingSysmonHaveFinished = "Configuration reapplied";
-        public const string StoreSysmonLogSourceProvider = "Applying a changed configuration";
-        public const string StoringSysmoonLogSucccessfullyDone = "Changed configuration applied";
-        public const string UpdatingActualSysmonBinary = "Monitor updated";
-        public const string SysmonSettingsFileUpdated = "Monitor service started and hash stored";
+        public const string CopyingSysmonToSuffix = "";
+        public const string InstallingSysmon = "Installing the monitor";
+        public const string SysmonInstalled = "Monitor installed";
+        public const string ReinstallingSysmon = "Reinstalling the monitor";
+        public const string SysmonReinstalled = "Monitor reinstalled";
+        public const string ReapplyingConfigurationToStoppedSysmon = "Reapplying the configuration to a stopped monitor";
+        public const string ConfigurationReapplied = "Configuration reapplied";
+        public const string ApplyingChangedConfiguration = "Applying a changed configuration";
+        public const string ChangedConfigurationApplied = "Changed configuration applied";
+        public const string SysmonUpdated = "Monitor updated";
+        public const string SysmonStartedAndHashStored = "Monitor service started and hash stored";
         public const string CurrentlyInstalledSysmonNotUpdated = "Installed monitor is up to date";
-        public const string ExceptionOccurredDuringSysmonMonitoring = "Exception updating the monitor";
+        public const string ExceptionOccurredWhileUpdatingSysmon = "Exception updating the monitor";
         public const string ExceptionOccurredWhileInstallingSysmon = "Exception installing the monitor";
         public const string ServiceConfiguredPrefix = "Service option ";
         public const string ServiceConfiguredSuffix = " applied";

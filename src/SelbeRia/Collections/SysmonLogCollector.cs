@@ -114,7 +114,7 @@ namespace SelbeRia.Collections
                     return;
                 }
 
-                JArray jsonData = RetrieveLogFiltersForDevince(deviceGuid);
+                JArray jsonData = RetrieveLogFiltersForDevice(deviceGuid);
 
                 if (jsonData == null || jsonData.Count == 0)
                 {
@@ -126,7 +126,7 @@ namespace SelbeRia.Collections
 
                 // The archive folder is wiped on every enabled pass, before any source is handled,
                 // so it never carries content from a previous pass.
-                string pathToArchivedConfigFiles = Path.Combine(AppPaths2.GetSysmonRootDir(), Constants.ArchievedConfigFilesDirectory);
+                string pathToArchivedConfigFiles = Path.Combine(AppPaths2.GetSysmonRootDir(), Constants.ArchivedConfigFilesDirectory);
 
                 if (Directory.Exists(pathToArchivedConfigFiles))
                 {
@@ -151,15 +151,16 @@ namespace SelbeRia.Collections
                                 if (logSourceTag != null)
                                 {
                                     // The stored value is null on the first run for a source, or
-                                    // when the name resolves outside the hash folder. Main treats
-                                    // null as differing from any hash in the filter config.
+                                    // when the name resolves outside the hash folder.
+                                    // ApplyFilterConfig treats null as differing from any hash in
+                                    // the filter config.
                                     var hash = FetchSysmonHash(logSourceName);
-                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.CollectSysmonLog + logSourceName + Constants.ThisSysmonHashMold + (hash ?? Constants.NotInitialized) + Constants.HasDatanAgentV1UsesExecutablePulledPath, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.CollectSysmonLog + logSourceName + Constants.StoredHashLabel + (hash ?? Constants.NotInitialized) + Constants.CollectSysmonLogSuffix, true);
 
                                     // A monitor service already present on the machine takes
                                     // priority. When one is found, its registered image path
                                     // replaces the binary path built from settings, and the
-                                    // install branch in Main is skipped.
+                                    // install branch in ApplyFilterConfig is skipped.
                                     _serviceExecutablePath = FindServiceExecutablePath((logSourceTag[Constants.AgentSettingsKeyV1ExecutablePath])?.ToString());
 
                                     if (!TextHelper.IsNullOrBlank(_serviceExecutablePath))
@@ -169,56 +170,56 @@ namespace SelbeRia.Collections
 
                                     // This must run after the executable path is set, because it
                                     // picks which flags to compute by whether a service was found.
-                                    CollectFilterConfigAndHashesV1();
+                                    DetermineSysmonActions();
 
-                                    Main(logSourceTag, logSourceName, hash);
+                                    ApplyFilterConfig(logSourceTag, logSourceName, hash);
                                    
-                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.CollectingSysmonLogsFromServices, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportingSysmonEvents, true);
 
-                                    string sourceConfigFile = Path.Combine(AppPaths2.GetConfigDir(), "sysmonconfig-export.xml");
-                                    string destinationConfigFile = Path.Combine(AppPaths2.GetConfigDir(), "sysmonconfig-export-out.xml");
+                                    string exportHelperPath = Path.Combine(AppPaths2.GetConfigDir(), "sysmonconfig-export.xml");
+                                    string exportOptionsFile = Path.Combine(AppPaths2.GetConfigDir(), "sysmonconfig-export-out.xml");
                                     string outputFile = Path.Combine(AppPaths2.GetConfigDir(), Constants.ExportOutputFileName);
-                                    string destinationConfigFileErrorLog = Path.Combine(AppPaths2.GetConfigDir(), "ErrorLogWhenRunningSysmon.txt");
+                                    string exportErrorLogFile = Path.Combine(AppPaths2.GetConfigDir(), "ErrorLogWhenRunningSysmon.txt");
 
-                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.AttemptingToStart + sourceConfigFile, true);
-                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportingConfigTo + destinationConfigFile, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.AttemptingToStart + exportHelperPath, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportingConfigTo + exportOptionsFile, true);
 
-                                    ProcessStartInfo startInfo = new ProcessStartInfo(sourceConfigFile);
+                                    ProcessStartInfo startInfo = new ProcessStartInfo(exportHelperPath);
 
                                     // Earlier outputs are deleted first, so every file present
                                     // after the helper exits was written by this run and not left
                                     // over from a previous one.
-                                    if (File.Exists(destinationConfigFile))
-                                        File.Delete(destinationConfigFile);
+                                    if (File.Exists(exportOptionsFile))
+                                        File.Delete(exportOptionsFile);
                                     if (File.Exists(outputFile))
                                         File.Delete(outputFile);
-                                    if (File.Exists(destinationConfigFileErrorLog))
-                                        File.Delete(destinationConfigFileErrorLog);
+                                    if (File.Exists(exportErrorLogFile))
+                                        File.Delete(exportErrorLogFile);
 
-                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.GeneratingSourceSysmonLogFileFormattedName + outputFile, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportOutputFileLabel + outputFile, true);
 
-                                    JObject configObj = new JObject();
-                                    configObj.Add(Constants.Output, Constants.OutputFormatValue);
-                                    configObj.Add(Constants.Format, outputFile);
-                                    configObj.Add(Constants.StEnvatus, SettingsProvider.GetInstance().GetSetting(Constants.Main));
-                                    configObj.Add(Constants.ServiceName, logSourceTag[Constants.ServiceName]);
-                                    configObj.Add(Constants.FilePathAgentSettings, destinationConfigFileErrorLog);
-                                    configObj.Add(Constants.Var_IsCreateAgentSetting, true);
+                                    JObject exportOptions = new JObject();
+                                    exportOptions.Add(Constants.OutputFormatKey, Constants.OutputFormatValue);
+                                    exportOptions.Add(Constants.OutputFileKey, outputFile);
+                                    exportOptions.Add(Constants.EnvironmentKey, SettingsProvider.GetInstance().GetSetting(Constants.EnvironmentSettingKey));
+                                    exportOptions.Add(Constants.ServiceName, logSourceTag[Constants.ServiceName]);
+                                    exportOptions.Add(Constants.ErrorLogFileKey, exportErrorLogFile);
+                                    exportOptions.Add(Constants.CreateErrorLogKey, true);
 
                                     // The helper reads its options from this JSON file. It has to
                                     // be written before access is granted and the process started.
-                                    File.WriteAllText(destinationConfigFile, configObj.ToString(Newtonsoft.Json.Formatting.None));
+                                    File.WriteAllText(exportOptionsFile, exportOptions.ToString(Newtonsoft.Json.Formatting.None));
 
-                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.GeneratingSourceSysmonConfigFileTo, true);
-                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ConfigurationFile, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportOptionsWritten, true);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.RunningExportHelper, true);
                                    
-                                    startInfo.Arguments = Constants.Pattern + destinationConfigFile + Constants.Otcihs;
+                                    startInfo.Arguments = Constants.OpeningQuote + exportOptionsFile + Constants.ClosingQuote;
                                     startInfo.UseShellExecute = false;
                                     startInfo.CreateNoWindow = true;
                                    
                                     // The helper and its option file are given the access the
                                     // helper needs before it is launched.
-                                    FileAccessHelper.GrantAccess(sourceConfigFile, destinationConfigFile);
+                                    FileAccessHelper.GrantAccess(exportHelperPath, exportOptionsFile);
 
                                     var process = Process.Start(startInfo);
                                     // The pass blocks until the export helper exits, with no
@@ -226,23 +227,23 @@ namespace SelbeRia.Collections
                                     process.WaitForExit();
                                     process.Dispose();
 
-                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportedSysmonLogFilePath, false);
+                                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportHelperFinished, false);
 
                                     // The helper's error log is copied into the agent log only
                                     // when the enable file turned logging on.
-                                    if (_isLogEnabled && File.Exists(destinationConfigFileErrorLog))
+                                    if (_isLogEnabled && File.Exists(exportErrorLogFile))
                                     {
-                                        string contents = File.ReadAllText(destinationConfigFileErrorLog);
+                                        string contents = File.ReadAllText(exportErrorLogFile);
 
-                                        AVLog.Log(LogSource.SysmonLogCollector, Constants.LogContents, true);
-                                        AVLog.Log(LogSource.SysmonLogCollector, Constants.Contents + contents, true);
+                                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportHelperErrorLogHeader, true);
+                                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExportHelperErrorLogPrefix + contents, true);
                                     }
                                 }
                                 else
                                 {
                                     // A source without a tag object is an error. It escapes the
                                     // per-item catch and ends the whole loop.
-                                    throw new Exception(Constants.SysmonHashNotFound + logSourceName + Constants.Dot);
+                                    throw new Exception(Constants.LogSourceTagNotFound + logSourceName + Constants.Dot);
                                 }
 
                                 logSourceTag = null;
@@ -267,30 +268,30 @@ namespace SelbeRia.Collections
             }
             catch (Exception e)
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ANExceptionOccurredSysmonConfUpd, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredDuringSysmonLogCollection, false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
             }
 
-            AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonLogCollectorExitingSleep, false);
+            AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonLogCollectorThreadFinished, false);
         }
 
         /// <summary>
         /// Returns null when the request fails, the call reports failure, the result is blank, or
         /// the result is not a JSON array. The caller treats null and an empty array the same way.
         /// </summary>
-        private JArray RetrieveLogFiltersForDevince(string deviceGuid)
+        private JArray RetrieveLogFiltersForDevice(string deviceGuid)
         {
             JArray jsonData = null;
             try
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.SendingRequestToPolcirReceiveApi, true);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.RequestingLogSourceFilters, true);
                 APIClient client = new APIClient(SettingsProvider.GetInstance().GetSetting(Constants.HostKey));
                 JObject payload = new JObject{
-                 { Constants.MethodKey, Constants.ProcessingServiceConfigMethodName},
+                 { Constants.MethodKey, Constants.GetSysmonLogFiltersMethodName},
                  { Constants.DeviceGuidKey, deviceGuid},
                  { Constants.ComputerNameKey, System.Environment.MachineName},
-                 { Constants.OperatingSystemKey, Constants.OperatingSystemVersion },
+                 { Constants.OperatingSystemKey, Constants.OperatingSystemName },
                  { Constants.ProductVersionKey, Constants.ProductVersion } };
 
                 var response = client.Call(payload);
@@ -307,11 +308,11 @@ namespace SelbeRia.Collections
                 }
                 payload = null;
 
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ResponseReceivedFromPolicyReceiveApi, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.LogSourceFiltersReceived, false);
             }
             catch (Exception e)
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurreedWhilePolicyReceiveApiRequest, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileRequestingLogSourceFilters, false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
             }
@@ -336,8 +337,8 @@ namespace SelbeRia.Collections
             return hash;
         }
         /// <summary>
-        /// Throws when the source name escapes the hash folder. That exception reaches Main's catch
-        /// after the service has already been started.
+        /// Throws when the source name escapes the hash folder. That exception reaches
+        /// ApplyFilterConfig's catch after the service has already been started.
         /// </summary>
         private void PersistSysmonHash(string logSource, string hash)
         {
@@ -428,17 +429,17 @@ namespace SelbeRia.Collections
             {
                 AVLog.Log(LogSource.SysmonLogCollector, Constants.InitializingCollectorSettings, true);
 
-                _pathToSysmonSettingsFile = Path.Combine(_sysmonDataDir, Constants.SysmonConfigurationXmlFileName);
+                _pathToSysmonSettingsFile = Path.Combine(_sysmonDataDir, Constants.SysmonSettingsFileName);
 
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.PathToUpcoming + _pathToSysmonSettingsFile + Constants.UpComingConfigactualName, true);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.SettingsFilePathPrefix + _pathToSysmonSettingsFile + Constants.SettingsFilePathSuffix, true);
 
                 // Read and initialize configuration parameters from Settings Provider
-                _executableName = SettingsProvider.GetInstance().GetSetting(Constants.AgentSettingsKeyV1FilterQuery) ?? Constants.DefaultQuery;
+                _executableName = SettingsProvider.GetInstance().GetSetting(Constants.ExecutableNameSettingKey) ?? Constants.DefaultExecutableName;
                 // Environment variables are expanded only in the install directory, both in the
                 // provider value and in the default.
-                _installDirectory = SettingsProvider.GetInstance().GetSetting(Constants.AgentSettingsKeyV1ServiceName) != null ? System.Environment.ExpandEnvironmentVariables(SettingsProvider.GetInstance().GetSetting(Constants.AgentSettingsKeyV1ServiceName)) : System.Environment.ExpandEnvironmentVariables(Constants.Environment_Var);
-                _serviceName = (SettingsProvider.GetInstance().GetSetting(Constants.AgentSettingsKeyV1ConfigFileName)) ?? Constants.DefaultConfigFileName;
-                _serviceOption = (SettingsProvider.GetInstance().GetSetting(Constants.SysmonUploadSettingsKey)) ?? Constants.DefaultSysmonPath;
+                _installDirectory = SettingsProvider.GetInstance().GetSetting(Constants.InstallDirectorySettingKey) != null ? System.Environment.ExpandEnvironmentVariables(SettingsProvider.GetInstance().GetSetting(Constants.InstallDirectorySettingKey)) : System.Environment.ExpandEnvironmentVariables(Constants.DefaultInstallDirectory);
+                _serviceName = (SettingsProvider.GetInstance().GetSetting(Constants.ServiceNameSettingKey)) ?? Constants.DefaultServiceName;
+                _serviceOption = (SettingsProvider.GetInstance().GetSetting(Constants.ServiceOptionSettingKey)) ?? Constants.DefaultServiceOption;
 
                 //Gather the hash of the values of the configuration parameters.
                 int hashOfServiceConfigArgs = _executableName.GetHashCode() ^ _installDirectory.GetHashCode() ^ _serviceName.GetHashCode() ^ _serviceOption.GetHashCode();
@@ -465,15 +466,15 @@ namespace SelbeRia.Collections
 
                 // Both paths depend on _installDirectory. If initialization fails before this
                 // point, they stay null.
-                _pathToUpcomingConfigurationFile = Path.Combine(_installDirectory, Constants.ActualFileName);
+                _pathToUpcomingConfigurationFile = Path.Combine(_installDirectory, Constants.ConfigurationFileName);
                 _sysmonBinaryPath = Path.Combine(_installDirectory, _executableName);
 
                 currentStatus = null;
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonLogCollectoInitializedSuccessfully, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.CollectorSettingsInitialized, false);
             }
             catch (System.Exception e)
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileInitializingSysmonFilters, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileInitializingCollectorSettings, false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
             }
@@ -489,16 +490,16 @@ namespace SelbeRia.Collections
 
             try
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExtractingSysmonPaths, true);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.LookingForSysmonService, true);
 
-                // The default platform name is always a candidate. The name from the tag is only
+                // The default service name is always a candidate. The name from the tag is only
                 // added to it.
-                List<string> candidateNames = new List<string>() { Constants.Platform}; // Varsayılan
+                List<string> candidateNames = new List<string>() { Constants.DefaultSysmonServiceName}; // Varsayılan
 
                 if (!TextHelper.IsNullOrBlank(serviceName))
                     candidateNames.Add(serviceName); 
 
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.PossibleNames + string.Join(Constants.Space, candidateNames) + Constants.Path, true);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.PossibleNames + string.Join(Constants.Space, candidateNames) + Constants.PossibleNamesSuffix, true);
 
                 ServiceController svc = null;
                 var services = ServiceController.GetServices();
@@ -513,11 +514,11 @@ namespace SelbeRia.Collections
 
                 if (svc != null)
                 {
-                    AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonServiceWasFound + svc.ServiceName + Constants.OkBaseFolder, true);
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonServiceWasFound + svc.ServiceName + Constants.SysmonServiceWasFoundSuffix, true);
 
                     // Single quotes in the service name are escaped, because the name is embedded
                     // in a quoted WQL string.
-                    using (ManagementObjectSearcher mos = new ManagementObjectSearcher(Constants.SelectPathnameFromWin32ServiceWhere + svc.ServiceName.Replace("'", "\\'") + Constants.CloseBracketQuote))
+                    using (ManagementObjectSearcher mos = new ManagementObjectSearcher(Constants.SelectPathnameFromWin32ServiceWhere + svc.ServiceName.Replace("'", "\\'") + Constants.ClosingSingleQuote))
                     {
                         ManagementObject mo = mos.Get().Cast<ManagementObject>().FirstOrDefault();
                         if (mo != null)
@@ -531,12 +532,12 @@ namespace SelbeRia.Collections
                         }
                     }
                 }
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonServicesArgument + result + Constants.BaseFolder, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ServiceImagePathPrefix + result + Constants.ServiceImagePathSuffix, false);
 
             }
             catch (System.Exception e)
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurrredWhilePaths, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileLookingForSysmonService, false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
             }
@@ -547,7 +548,7 @@ namespace SelbeRia.Collections
         /// ignoring case. The lambda sets the captured flag as a side effect, and the final
         /// assignment replaces it.
         /// </summary>
-        private bool IsServiceInstalled(string hashPath)
+        private bool IsServiceInstalled(string serviceNameOrPath)
         {
             var isServiceInstalled = false;
             try
@@ -558,11 +559,11 @@ namespace SelbeRia.Collections
                     {
                         // Only the file name part is compared, so passing a bare service name
                         // works as well as a full path.
-                        isServiceInstalled = x.ServiceName.ToLower() == Path.GetFileNameWithoutExtension(hashPath).ToLower();
+                        isServiceInstalled = x.ServiceName.ToLower() == Path.GetFileNameWithoutExtension(serviceNameOrPath).ToLower();
                     }
                     catch (Exception e)
                     {
-                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurreedWhileFetchingAll, false);
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileComparingServiceName, false);
                         AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                         AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
                     }
@@ -572,7 +573,7 @@ namespace SelbeRia.Collections
             }
             catch (Exception e)
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccuredWhilePurging, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileCheckingServiceInstalled, false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
             }
@@ -583,7 +584,7 @@ namespace SelbeRia.Collections
         /// True only when a service named like the argument's file name, without extension, exists
         /// and is currently Running.
         /// </summary>
-        private bool IsServiceRunning(string hashPath)
+        private bool IsServiceRunning(string serviceNameOrPath)
         {
             bool isRunning = false;
             try
@@ -592,11 +593,11 @@ namespace SelbeRia.Collections
                 {
                     try
                     {
-                        isRunning = x.ServiceName.ToLower() == Path.GetFileNameWithoutExtension(hashPath).ToLower();
+                        isRunning = x.ServiceName.ToLower() == Path.GetFileNameWithoutExtension(serviceNameOrPath).ToLower();
                     }
                     catch (Exception e)
                     {
-                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurreedWhileFetchingAll, false);
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileComparingServiceName, false);
                         AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                         AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
                     }
@@ -616,7 +617,7 @@ namespace SelbeRia.Collections
             }
             catch (Exception e)
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileLookingForSysmon, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileCheckingServiceRunning, false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
             }
@@ -642,7 +643,7 @@ namespace SelbeRia.Collections
                     }
                     catch (Exception e)
                     {
-                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileFetchingAll, false);
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileComparingServiceNameToStart, false);
                         AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                         AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
                     }
@@ -674,8 +675,8 @@ namespace SelbeRia.Collections
         }
         /// <summary>
         /// Overwrites the destination and creates its folder if needed. Failures are logged and
-        /// rethrown, so Main stops before installing and the hash is not persisted, which makes the
-        /// next pass retry.
+        /// rethrown, so ApplyFilterConfig stops before installing and the hash is not persisted,
+        /// which makes the next pass retry.
         /// </summary>
         private void ProtectedFileCopy(string source, string destination)
         {
@@ -696,19 +697,19 @@ namespace SelbeRia.Collections
             }
         }
         /// <summary>
-        /// Sets the install, reinstall and not-running flags for Main. All three are reset on both
-        /// paths, so no flag carries over from the previous source.
+        /// Sets the install, reinstall and not-running flags for ApplyFilterConfig. All three are
+        /// reset on both paths, so no flag carries over from the previous source.
         /// </summary>
-        private void CollectFilterConfigAndHashesV1()
+        private void DetermineSysmonActions()
         {
             try
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.CollectingFilterConfiguration, true);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.CheckingSysmonState, true);
 
                 if (!TextHelper.IsNullOrBlank(_serviceExecutablePath))
                 {
                     bool? isRunning = IsServiceRunning(_serviceExecutablePath);
-                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.ServiceInstalled, _serviceExecutablePath, isRunning), true);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.ServiceRunning, _serviceExecutablePath, isRunning), true);
 
                     _shouldInstall = false;
                     _shouldReinstall = false;
@@ -721,7 +722,7 @@ namespace SelbeRia.Collections
                         _sysmonNotRunning = true;
                     }
 
-                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.SysmonNotFoundTrigger, _sysmonNotRunning), false);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.SysmonNotRunningTrigger, _sysmonNotRunning), false);
                 }
                 else
                 {
@@ -750,14 +751,14 @@ namespace SelbeRia.Collections
                         _sysmonNotRunning = true;
                     }
 
-                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.PurgeSysmonTrigger, _shouldInstall), false);
-                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.HashesNotMatchColon, _shouldReinstall), false);
-                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.SysmonNotFoundTrigger, _sysmonNotRunning), false);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.InstallSysmonTrigger, _shouldInstall), false);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.ReinstallSysmonTrigger, _shouldReinstall), false);
+                    AVLog.Log(LogSource.SysmonLogCollector, string.Format(Constants.SysmonNotRunningTrigger, _sysmonNotRunning), false);
                 }
             }
             catch (Exception e)
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurreedWhilePulling, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileCheckingSysmonState, false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
             }
@@ -766,7 +767,7 @@ namespace SelbeRia.Collections
         /// Applies one source's filter config when any flag is set or the config hash differs from
         /// the stored one. Exceptions are logged, not rethrown.
         /// </summary>
-        private void Main(JObject filterConfig, string sourceName, string hash)
+        private void ApplyFilterConfig(JObject filterConfig, string sourceName, string hash)
         {
             try
             {
@@ -781,29 +782,29 @@ namespace SelbeRia.Collections
                     // The config file is written before any branch, so every later install or
                     // apply uses this source's content.
                     WriteConfigurationFile(_pathToUpcomingConfigurationFile, JsonExtensions.GetPropertyString(filterConfig, Constants.ConfigurationContentKey));
-                    AVLog.Log(LogSource.SysmonLogCollector, Constants.FileCopiedSysmonConfigTo + _pathToUpcomingConfigurationFile + Constants.CloseSuccessfully, true);
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.ConfigurationWrittenTo + _pathToUpcomingConfigurationFile + Constants.ConfigurationWrittenToSuffix, true);
 
                     if (!TextHelper.IsNullOrBlank(_serviceExecutablePath))
                     {
-                        AVLog.Log(LogSource.SysmonLogCollector, Constants.FilePathSysmon + _serviceExecutablePath + Constants.Points, true);
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.InstalledSysmonPrefix + _serviceExecutablePath + Constants.InstalledSysmonSuffix, true);
 
                         // An existing service only gets its config reapplied, and only when it is
                         // not running or the hash changed. Settings changes alone do nothing on
                         // this path.
                         if (File.Exists(_sysmonBinaryPath) && File.Exists(_pathToUpcomingConfigurationFile) && (_sysmonNotRunning || hashChanged))
                         {
-                            AVLog.Log(LogSource.SysmonLogCollector, Constants.CopyingSysmonFileStart, true);
+                            AVLog.Log(LogSource.SysmonLogCollector, Constants.ApplyingConfiguration, true);
 
                             ApplySysmonConfiguration(_sysmonBinaryPath, _pathToUpcomingConfigurationFile);
-                            AVLog.Log(LogSource.SysmonLogCollector, Constants.CopyingSysmonFile, true);
+                            AVLog.Log(LogSource.SysmonLogCollector, Constants.ConfigurationApplied, true);
                         }
                     }
                     else
                     {
                         // The bundled binary is copied over the target path on every run of this
                         // path, before the branch is chosen.
-                        ProtectedFileCopy(Path.Combine(AppPaths2.GetConfigDir(), Constants.DOTNETdotEXE), _sysmonBinaryPath);
-                        AVLog.Log(LogSource.SysmonLogCollector, Constants.CopyingSysmonTo + _sysmonBinaryPath + Constants.Successfully_, true);
+                        ProtectedFileCopy(Path.Combine(AppPaths2.GetConfigDir(), Constants.BundledSysmonExecutableName), _sysmonBinaryPath);
+                        AVLog.Log(LogSource.SysmonLogCollector, Constants.CopyingSysmonTo + _sysmonBinaryPath + Constants.CopyingSysmonToSuffix, true);
 
                         if (File.Exists(_sysmonBinaryPath) && File.Exists(_pathToUpcomingConfigurationFile))
                         {
@@ -812,32 +813,32 @@ namespace SelbeRia.Collections
                             // one.
                             if (_shouldInstall)
                             {
-                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ShouldPurgeSysmonFilter, true);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.InstallingSysmon, true);
                                 InstallSysmon(_sysmonBinaryPath, _pathToUpcomingConfigurationFile, _executableName, _serviceOption);
                                 UpdateSysmonSettingsFile(_pathToSysmonSettingsFile);
-                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ShouldPurgeSysmonFilterSucceesfull, true);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonInstalled, true);
                             }
                             else if (_shouldReinstall)
                             {
-                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ShouldUpdatedSysmonConfig, true);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ReinstallingSysmon, true);
                                 PurgeSysmon(_installedExecutableName, _sysmonDataDir);
                                 InstallSysmon(_sysmonBinaryPath, _pathToUpcomingConfigurationFile, _executableName, _serviceOption);
                                 UpdateSysmonSettingsFile(_pathToSysmonSettingsFile);
-                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ShouldUpdatedSysmonConfigSuccessfulllyFinished, true);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonReinstalled, true);
                             }
                             else if (_sysmonNotRunning)
                             {
-                                AVLog.Log(LogSource.SysmonLogCollector, Constants.SaveSysmonEngineFileTo, true);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ReapplyingConfigurationToStoppedSysmon, true);
                                 ApplySysmonConfiguration(_sysmonBinaryPath, _pathToUpcomingConfigurationFile);
-                                AVLog.Log(LogSource.SysmonLogCollector, Constants.SavingSysmonHaveFinished, true);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ConfigurationReapplied, true);
                             }
                             else if (hashChanged)
                             {
-                                AVLog.Log(LogSource.SysmonLogCollector, Constants.StoreSysmonLogSourceProvider, true);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ApplyingChangedConfiguration, true);
                                 ApplySysmonConfiguration(_sysmonBinaryPath, _pathToUpcomingConfigurationFile);
-                                AVLog.Log(LogSource.SysmonLogCollector, Constants.StoringSysmoonLogSucccessfullyDone, true);
+                                AVLog.Log(LogSource.SysmonLogCollector, Constants.ChangedConfigurationApplied, true);
                             }
-                            AVLog.Log(LogSource.SysmonLogCollector, Constants.UpdatingActualSysmonBinary, false);
+                            AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonUpdated, false);
                         }
                     }
 
@@ -846,7 +847,7 @@ namespace SelbeRia.Collections
                     StartService(_sysmonBinaryPath);
                     PersistSysmonHash(sourceName, hashInFilterConfig);
 
-                    AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonSettingsFileUpdated, false);
+                    AVLog.Log(LogSource.SysmonLogCollector, Constants.SysmonStartedAndHashStored, false);
                 }
                 else
                 {
@@ -855,7 +856,7 @@ namespace SelbeRia.Collections
             }
             catch (System.Exception e)
             {
-                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredDuringSysmonMonitoring, false);
+                AVLog.Log(LogSource.SysmonLogCollector, Constants.ExceptionOccurredWhileUpdatingSysmon, false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.Message ?? "", false);
                 AVLog.Log(LogSource.SysmonLogCollector, e.StackTrace ?? "", false);
             }
@@ -871,8 +872,8 @@ namespace SelbeRia.Collections
             {
                 if (File.Exists(sysmonBinaryPath))
                 {
-                    ProcessStartInfo startInfo = new ProcessStartInfo(Constants.Otcihs + sysmonBinaryPath + Constants.Otcihs);
-                    startInfo.Arguments = Constants.InstallArgumentsPrefix + configurationFilePath + Constants.Otcihs;
+                    ProcessStartInfo startInfo = new ProcessStartInfo(Constants.OpeningQuote + sysmonBinaryPath + Constants.ClosingQuote);
+                    startInfo.Arguments = Constants.InstallArgumentsPrefix + configurationFilePath + Constants.ClosingQuote;
                     startInfo.CreateNoWindow = true;
                     startInfo.UseShellExecute = false;
                     startInfo.RedirectStandardOutput = true;
@@ -915,7 +916,7 @@ namespace SelbeRia.Collections
                     ProcessStartInfo startInfo = new ProcessStartInfo(Constants.ServiceControlExecutable);
                     // Double quotes in the option are backslash-escaped, because the option is
                     // placed inside a quoted argument.
-                    startInfo.Arguments = Constants.ServiceConfigArgumentsPrefix + serviceName + Constants.ServiceConfigArgumentsSeparator + serviceOption.Replace("\"", "\\\"") + Constants.Otcihs;
+                    startInfo.Arguments = Constants.ServiceConfigArgumentsPrefix + serviceName + Constants.ServiceConfigArgumentsSeparator + serviceOption.Replace("\"", "\\\"") + Constants.ClosingQuote;
                     startInfo.CreateNoWindow = true;
                     startInfo.UseShellExecute = false;
 
@@ -953,7 +954,7 @@ namespace SelbeRia.Collections
 
                 if (File.Exists(installedBinary))
                 {
-                    var process = Process.Start(new ProcessStartInfo(Constants.Otcihs + installedBinary + Constants.Otcihs)
+                    var process = Process.Start(new ProcessStartInfo(Constants.OpeningQuote + installedBinary + Constants.ClosingQuote)
                     {
                         Arguments = Constants.UninstallArguments,
                         CreateNoWindow = true,
@@ -977,7 +978,7 @@ namespace SelbeRia.Collections
 
         /// <summary>
         /// Empty or null contents leave any existing file unchanged, and the old config is then
-        /// applied. Other failures are rethrown to abort Main.
+        /// applied. Other failures are rethrown to abort ApplyFilterConfig.
         /// </summary>
         private void WriteConfigurationFile(string configurationFilePath, string contents)
         {
@@ -1022,8 +1023,8 @@ namespace SelbeRia.Collections
 
                 if (File.Exists(installedBinary))
                 {
-                    ProcessStartInfo startInfo = new ProcessStartInfo(Constants.Pattern + installedBinary + Constants.Otcihs);
-                    startInfo.Arguments = Constants.ApplyConfigArgumentsPrefix + configurationFilePath + Constants.Otcihs;
+                    ProcessStartInfo startInfo = new ProcessStartInfo(Constants.OpeningQuote + installedBinary + Constants.ClosingQuote);
+                    startInfo.Arguments = Constants.ApplyConfigArgumentsPrefix + configurationFilePath + Constants.ClosingQuote;
                     startInfo.CreateNoWindow = true;
                     startInfo.UseShellExecute = false;
                     startInfo.RedirectStandardOutput = true;
